@@ -18,7 +18,7 @@ public static partial class KismetTools
 {
     static KismetExpression[] ResonanceVisibilityCode(UAsset asset, FunctionExport fn, JObject set, bool addLocals, out List<FPackageIndex> dependencies)
     {
-        var t = new T { asset = asset, fn = fn, addLocals = addLocals };
+        var t = new NativeResonanceVisibility { asset = asset, fn = fn, addLocals = addLocals };
         ValidateResonanceVisibility(set);
         t.unitId = set.Value<int>("NativeResonanceVisibility_UnitId");
         bool restore = set.Value<bool>("NativeResonanceVisibility_Restore");
@@ -26,147 +26,147 @@ public static partial class KismetTools
         // Missing and null choice both keep the historical default.
         bool hideAura = set.Value<bool?>("NativeResonanceVisibility_HideAura") ?? true;
         t.refs = new List<FPackageIndex>();
-        t.actorClass = t.nm("/Script/Engine", "Actor");
-        t.componentClass = t.nm("/Script/Engine", "ActorComponent");
-        var sceneClass = t.nm("/Script/Engine", "SceneComponent");
-        var niagaraClass = t.nm("/Script/Niagara", "NiagaraComponent");
-        t.battleClass = t.nm("/Script/mucha", "CPP_BtlUnit");
-        t.eventClass = t.nm("/Script/mucha", "CPP_BtlSequencerEvent");
+        t.actorClass = t.Cls("/Script/Engine", "Actor");
+        t.componentClass = t.Cls("/Script/Engine", "ActorComponent");
+        var sceneClass = t.Cls("/Script/Engine", "SceneComponent");
+        var niagaraClass = t.Cls("/Script/Niagara", "NiagaraComponent");
+        t.battleClass = t.Cls("/Script/mucha", "CPP_BtlUnit");
+        t.eventClass = t.Cls("/Script/mucha", "CPP_BtlSequencerEvent");
         // Compiled Blueprint native structs are CoreUObject structs whose
         // StructPackage is the complete /Script/mucha package, not a nested
         // mucha path.
-        t.entryStruct = t.nk("/Script/CoreUObject", "SsNiagaraData", "ScriptStruct",
-            t.nl("/Script/mucha"));
-        var auraAssetClass = t.nk("/Script/Niagara", AuraAssetName, "NiagaraSystem",
-            t.nl(AuraAssetPackage));
-        t.getter = t.nn("/Script/mucha", "CPP_BFL_Battle", AuraGetter);
-        var valid = t.nn("/Script/Engine", "KismetSystemLibrary", "IsValid");
-        var allActorsClass = t.nn("/Script/Engine", "GameplayStatics", "GetAllActorsOfClass");
-        var allActorsTag = t.nn("/Script/Engine", "GameplayStatics", "GetAllActorsWithTag");
-        var getAuraAsset = t.nn("/Script/Niagara", "NiagaraComponent", "GetAsset");
-        var getOwner = t.nn("/Script/Engine", "ActorComponent", "GetOwner");
-        var getComponents = t.nn("/Script/Engine", "Actor", "GetComponentsByTag");
-        var setActorHidden = t.nn("/Script/Engine", "Actor", "SetActorHiddenInGame");
-        var setSceneHidden = t.nn("/Script/Engine", "SceneComponent", "SetHiddenInGame");
+        t.entryStruct = t.I("/Script/CoreUObject", "SsNiagaraData", "ScriptStruct",
+            t.Package("/Script/mucha"));
+        var auraAssetClass = t.I("/Script/Niagara", AuraAssetName, "NiagaraSystem",
+            t.Package(AuraAssetPackage));
+        t.getter = t.Fn("/Script/mucha", "CPP_BFL_Battle", AuraGetter);
+        var valid = t.Fn("/Script/Engine", "KismetSystemLibrary", "IsValid");
+        var allActorsClass = t.Fn("/Script/Engine", "GameplayStatics", "GetAllActorsOfClass");
+        var allActorsTag = t.Fn("/Script/Engine", "GameplayStatics", "GetAllActorsWithTag");
+        var getAuraAsset = t.Fn("/Script/Niagara", "NiagaraComponent", "GetAsset");
+        var getOwner = t.Fn("/Script/Engine", "ActorComponent", "GetOwner");
+        var getComponents = t.Fn("/Script/Engine", "Actor", "GetComponentsByTag");
+        var setActorHidden = t.Fn("/Script/Engine", "Actor", "SetActorHiddenInGame");
+        var setSceneHidden = t.Fn("/Script/Engine", "SceneComponent", "SetHiddenInGame");
         t.parameter = StageEventParameter(t.asset, t.fn);
-        t.oi("UnitId", new FGenericProperty(), "IntProperty", 4);
-        t.oi("Restore", new FGenericProperty(), "IntProperty", 4);
-        t.oi("Index", new FGenericProperty(), "IntProperty", 4);
+        t.Local("UnitId", new FGenericProperty(), "IntProperty", 4);
+        t.Local("Restore", new FGenericProperty(), "IntProperty", 4);
+        t.Local("Index", new FGenericProperty(), "IntProperty", 4);
         // A settings object without an aura choice drops any earlier aura marker.
         if (t.addLocals && !auraMode)
             ((StructExport)t.fn).LoadedProperties = ((StructExport)t.fn).LoadedProperties
                 .Where(p => p.Name.ToString() != "FFBE_ResonanceVisibility_HideAura").ToArray();
         if (auraMode)
-            t.oi("HideAura", new FGenericProperty(), "IntProperty", 4);
-        t.oj("Actors", t.actorClass);
-        t.oj("Components", t.componentClass);
+            t.Local("HideAura", new FGenericProperty(), "IntProperty", 4);
+        t.AddObjectArray("Actors", t.actorClass);
+        t.AddObjectArray("Components", t.componentClass);
         if (t.addLocals) fn.FunctionFlags |= EFunctionFlags.FUNC_HasDefaults;
         if (!fn.FunctionFlags.HasFlag(EFunctionFlags.FUNC_HasDefaults))
             throw new InvalidDataException("NativeResonanceVisibility requires initialized local storage");
         t.code = new List<KismetExpression> {
-            t.oh("UnitId", new EX_IntConst { Value = t.unitId }),
-            t.oh("Restore", new EX_IntConst { Value = restore ? 1 : 0 })
+            t.Assign("UnitId", new EX_IntConst { Value = t.unitId }),
+            t.Assign("Restore", new EX_IntConst { Value = restore ? 1 : 0 })
         };
-        if (auraMode) t.code.Add(t.oh("HideAura", new EX_IntConst { Value = hideAura ? 1 : 0 }));
+        if (auraMode) t.code.Add(t.Assign("HideAura", new EX_IntConst { Value = hideAura ? 1 : 0 }));
         var notReady = new List<EX_JumpIfNot>();
-        t.ol(Call(valid, new KismetExpression[] { t.nx() }), notReady);
+        t.AddJumpIfNot(Call(valid, new KismetExpression[] { t.Arg() }), notReady);
         if (!restore)
         {
-            t.ol(Call(valid, new KismetExpression[] { t.ny() }), notReady);
-            t.code.Add(Call(allActorsClass, new KismetExpression[] { t.nx(),
-                new EX_ObjectConst { Value = t.battleClass }, t.nt("Actors") }));
-            var restoreStart = t.ok();
-            t.ol(Call(t.no("Array_IsValidIndex"), new KismetExpression[] {
-                t.nt("Actors"), new EX_IntZero() }), notReady);
+            t.AddJumpIfNot(Call(valid, new KismetExpression[] { t.Target() }), notReady);
+            t.code.Add(Call(allActorsClass, new KismetExpression[] { t.Arg(),
+                new EX_ObjectConst { Value = t.battleClass }, t.L("Actors") }));
+            var restoreStart = t.Offset();
+            t.AddJumpIfNot(Call(t.Arr("Array_IsValidIndex"), new KismetExpression[] {
+                t.L("Actors"), new EX_IntZero() }), notReady);
             var actorReady = new List<EX_JumpIfNot>();
-            t.ol(Call(valid, new KismetExpression[] { t.oa() }), actorReady);
+            t.AddJumpIfNot(Call(valid, new KismetExpression[] { t.LastActor() }), actorReady);
             if (hideAura)
             {
                 // Hidden aura components and their owners are tagged so that
                 // the restore pass finds them again by tag.
-                t.code.Add(t.oh("Index", new EX_IntZero()));
-                var auraEnd = t.ok();
+                t.code.Add(t.Assign("Index", new EX_IntZero()));
+                var auraEnd = t.Offset();
                 var auraDone = new List<EX_JumpIfNot>();
                 var hasAuraIndex = new List<EX_JumpIfNot>();
-                t.ol(Call(t.no("Array_IsValidIndex"), new KismetExpression[] {
-                    t.ob(), t.nt("Index") }), auraDone);
-                t.ol(Call(valid, new KismetExpression[] { t.oc() }), hasAuraIndex);
-                t.ol(Call(t.np("EqualEqual_ObjectObject"), new KismetExpression[] {
-                    t.nv(t.oc(), getAuraAsset), new EX_ObjectConst { Value = auraAssetClass } }), hasAuraIndex);
-                t.ol(Call(t.np("Not_PreBool"), new KismetExpression[] {
-                    t.nw(t.oc(), sceneClass, "bHiddenInGame") }), hasAuraIndex);
-                t.ol(Call(valid, new KismetExpression[] {
-                    t.nv(t.oc(), getOwner) }), hasAuraIndex);
-                t.code.Add(Call(t.no("Array_AddUnique"), new KismetExpression[] {
-                    t.of(t.oc()), t.og("Aura") }));
-                t.code.Add(Call(t.no("Array_AddUnique"), new KismetExpression[] {
-                    t.oe(t.nv(t.oc(), getOwner)), t.og("AuraOwner") }));
-                t.code.Add(t.nv(t.oc(), setSceneHidden, new KismetExpression[] {
+                t.AddJumpIfNot(Call(t.Arr("Array_IsValidIndex"), new KismetExpression[] {
+                    t.Component(), t.L("Index") }), auraDone);
+                t.AddJumpIfNot(Call(valid, new KismetExpression[] { t.Niagara() }), hasAuraIndex);
+                t.AddJumpIfNot(Call(t.Math("EqualEqual_ObjectObject"), new KismetExpression[] {
+                    t.Fn(t.Niagara(), getAuraAsset), new EX_ObjectConst { Value = auraAssetClass } }), hasAuraIndex);
+                t.AddJumpIfNot(Call(t.Math("Not_PreBool"), new KismetExpression[] {
+                    t.Member(t.Niagara(), sceneClass, "bHiddenInGame") }), hasAuraIndex);
+                t.AddJumpIfNot(Call(valid, new KismetExpression[] {
+                    t.Fn(t.Niagara(), getOwner) }), hasAuraIndex);
+                t.code.Add(Call(t.Arr("Array_AddUnique"), new KismetExpression[] {
+                    t.ComponentTags(t.Niagara()), t.Name("Aura") }));
+                t.code.Add(Call(t.Arr("Array_AddUnique"), new KismetExpression[] {
+                    t.Tags(t.Fn(t.Niagara(), getOwner)), t.Name("AuraOwner") }));
+                t.code.Add(t.Fn(t.Niagara(), setSceneHidden, new KismetExpression[] {
                     new EX_True(), new EX_False() }));
-                t.om(hasAuraIndex);
-                t.code.Add(t.oh("Index", Call(t.np("Add_IntInt"), new KismetExpression[] {
-                    t.nt("Index"), new EX_IntConst { Value = 1 } })));
+                t.PatchJumps(hasAuraIndex);
+                t.code.Add(t.Assign("Index", Call(t.Math("Add_IntInt"), new KismetExpression[] {
+                    t.L("Index"), new EX_IntConst { Value = 1 } })));
                 t.code.Add(new EX_Jump { CodeOffset = auraEnd });
-                t.om(auraDone);
+                t.PatchJumps(auraDone);
             }
-            t.ol(Call(t.np("NotEqual_ObjectObject"), new KismetExpression[] {
-                t.oa(), t.ny() }), actorReady);
-            t.ol(Call(t.np("Not_PreBool"), new KismetExpression[] {
-                Call(t.no("Array_Contains"), new KismetExpression[] { t.nz(), t.oa() }) }), actorReady);
-            t.ol(Call(t.np("Not_PreBool"), new KismetExpression[] {
-                t.nw(t.oa(), t.actorClass, "bHidden") }), actorReady);
-            t.code.Add(Call(t.no("Array_AddUnique"), new KismetExpression[] {
-                t.oe(t.oa()), t.og("Hidden") }));
-            t.code.Add(t.nv(t.oa(), setActorHidden, new KismetExpression[] { new EX_True() }));
-            t.om(actorReady);
-            t.oo("Actors");
+            t.AddJumpIfNot(Call(t.Math("NotEqual_ObjectObject"), new KismetExpression[] {
+                t.LastActor(), t.Target() }), actorReady);
+            t.AddJumpIfNot(Call(t.Math("Not_PreBool"), new KismetExpression[] {
+                Call(t.Arr("Array_Contains"), new KismetExpression[] { t.UnitTargets(), t.LastActor() }) }), actorReady);
+            t.AddJumpIfNot(Call(t.Math("Not_PreBool"), new KismetExpression[] {
+                t.Member(t.LastActor(), t.actorClass, "bHidden") }), actorReady);
+            t.code.Add(Call(t.Arr("Array_AddUnique"), new KismetExpression[] {
+                t.Tags(t.LastActor()), t.Name("Hidden") }));
+            t.code.Add(t.Fn(t.LastActor(), setActorHidden, new KismetExpression[] { new EX_True() }));
+            t.PatchJumps(actorReady);
+            t.RemoveLast("Actors");
             t.code.Add(new EX_Jump { CodeOffset = restoreStart });
         }
         else
         {
-            t.code.Add(Call(allActorsTag, new KismetExpression[] { t.nx(), t.og("Hidden"), t.nt("Actors") }));
-            var restoreStart = t.ok();
+            t.code.Add(Call(allActorsTag, new KismetExpression[] { t.Arg(), t.Name("Hidden"), t.L("Actors") }));
+            var restoreStart = t.Offset();
             var actorDone = new List<EX_JumpIfNot>();
             var actorReady = new List<EX_JumpIfNot>();
-            t.ol(Call(t.no("Array_IsValidIndex"), new KismetExpression[] {
-                t.nt("Actors"), new EX_IntZero() }), actorDone);
-            t.ol(Call(valid, new KismetExpression[] { t.oa() }), actorReady);
-            t.code.Add(t.nv(t.oa(), setActorHidden, new KismetExpression[] { new EX_False() }));
-            t.code.Add(Call(t.no("Array_RemoveItem"), new KismetExpression[] {
-                t.oe(t.oa()), t.og("Hidden") }));
-            t.om(actorReady);
-            t.oo("Actors");
+            t.AddJumpIfNot(Call(t.Arr("Array_IsValidIndex"), new KismetExpression[] {
+                t.L("Actors"), new EX_IntZero() }), actorDone);
+            t.AddJumpIfNot(Call(valid, new KismetExpression[] { t.LastActor() }), actorReady);
+            t.code.Add(t.Fn(t.LastActor(), setActorHidden, new KismetExpression[] { new EX_False() }));
+            t.code.Add(Call(t.Arr("Array_RemoveItem"), new KismetExpression[] {
+                t.Tags(t.LastActor()), t.Name("Hidden") }));
+            t.PatchJumps(actorReady);
+            t.RemoveLast("Actors");
             t.code.Add(new EX_Jump { CodeOffset = restoreStart });
-            t.om(actorDone);
-            t.code.Add(Call(allActorsTag, new KismetExpression[] { t.nx(), t.og("AuraOwner"), t.nt("Actors") }));
-            var auraStart = t.ok();
-            t.ol(Call(t.no("Array_IsValidIndex"), new KismetExpression[] {
-                t.nt("Actors"), new EX_IntZero() }), notReady);
+            t.PatchJumps(actorDone);
+            t.code.Add(Call(allActorsTag, new KismetExpression[] { t.Arg(), t.Name("AuraOwner"), t.L("Actors") }));
+            var auraStart = t.Offset();
+            t.AddJumpIfNot(Call(t.Arr("Array_IsValidIndex"), new KismetExpression[] {
+                t.L("Actors"), new EX_IntZero() }), notReady);
             var ownerReady = new List<EX_JumpIfNot>();
-            t.ol(Call(valid, new KismetExpression[] { t.oa() }), ownerReady);
-            t.code.Add(t.oh("Components", t.nv(t.oa(), getComponents,
-                new KismetExpression[] { new EX_ObjectConst { Value = niagaraClass }, t.og("Aura") })));
-            var compStart = t.ok();
+            t.AddJumpIfNot(Call(valid, new KismetExpression[] { t.LastActor() }), ownerReady);
+            t.code.Add(t.Assign("Components", t.Fn(t.LastActor(), getComponents,
+                new KismetExpression[] { new EX_ObjectConst { Value = niagaraClass }, t.Name("Aura") })));
+            var compStart = t.Offset();
             var compDone = new List<EX_JumpIfNot>();
             var compReady = new List<EX_JumpIfNot>();
-            t.ol(Call(t.no("Array_IsValidIndex"), new KismetExpression[] {
-                t.nt("Components"), new EX_IntZero() }), compDone);
-            t.ol(Call(valid, new KismetExpression[] { t.od() }), compReady);
-            t.code.Add(t.nv(t.od(), setSceneHidden, new KismetExpression[] {
+            t.AddJumpIfNot(Call(t.Arr("Array_IsValidIndex"), new KismetExpression[] {
+                t.L("Components"), new EX_IntZero() }), compDone);
+            t.AddJumpIfNot(Call(valid, new KismetExpression[] { t.LastComponent() }), compReady);
+            t.code.Add(t.Fn(t.LastComponent(), setSceneHidden, new KismetExpression[] {
                 new EX_False(), new EX_False() }));
-            t.code.Add(Call(t.no("Array_RemoveItem"), new KismetExpression[] {
-                t.of(t.od()), t.og("Aura") }));
-            t.om(compReady);
-            t.oo("Components");
+            t.code.Add(Call(t.Arr("Array_RemoveItem"), new KismetExpression[] {
+                t.ComponentTags(t.LastComponent()), t.Name("Aura") }));
+            t.PatchJumps(compReady);
+            t.RemoveLast("Components");
             t.code.Add(new EX_Jump { CodeOffset = compStart });
-            t.om(compDone);
-            t.code.Add(Call(t.no("Array_RemoveItem"), new KismetExpression[] {
-                t.oe(t.oa()), t.og("AuraOwner") }));
-            t.om(ownerReady);
-            t.oo("Actors");
+            t.PatchJumps(compDone);
+            t.code.Add(Call(t.Arr("Array_RemoveItem"), new KismetExpression[] {
+                t.Tags(t.LastActor()), t.Name("AuraOwner") }));
+            t.PatchJumps(ownerReady);
+            t.RemoveLast("Actors");
             t.code.Add(new EX_Jump { CodeOffset = auraStart });
         }
-        t.om(notReady);
+        t.PatchJumps(notReady);
         t.code.Add(new EX_Return { ReturnExpression = new EX_Nothing() });
         t.code.Add(new EX_EndOfScript());
         dependencies = t.refs;

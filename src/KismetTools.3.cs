@@ -29,25 +29,26 @@ public static partial class KismetTools
         bool participants = false)
     {
         var refs = new List<FPackageIndex>();
-        var getter = ti("/Script/mucha", "CPP_BFL_Battle", AuraGetter);
-        var valid = ti("/Script/Engine", "KismetSystemLibrary", "IsValid");
-        var validIndex = ti("/Script/Engine", "KismetArrayLibrary", "Array_IsValidIndex");
-        var location = ti("/Script/Engine", "Actor", "K2_GetActorLocation");
-        var add = ti("/Script/Engine", "KismetMathLibrary", "Add_VectorVector");
-        var subtract = ti("/Script/Engine", "KismetMathLibrary", "Subtract_VectorVector");
-        var eventClass = th("/Script/mucha", "CPP_BtlSequencerEvent");
-        var parameter = StageEventParameter(asset, fn);
-        var props = SchemaProps(m, "BTL_SEQUENCE_PARAMETER");
+        var b = new CameraAccess { asset = asset, refs = refs, unitId = unitId };
+        var getter = b.getter = b.MemberImport("/Script/mucha", "CPP_BFL_Battle", AuraGetter);
+        var valid = b.MemberImport("/Script/Engine", "KismetSystemLibrary", "IsValid");
+        var validIndex = b.MemberImport("/Script/Engine", "KismetArrayLibrary", "Array_IsValidIndex");
+        var location = b.location = b.MemberImport("/Script/Engine", "Actor", "K2_GetActorLocation");
+        var add = b.MemberImport("/Script/Engine", "KismetMathLibrary", "Add_VectorVector");
+        var subtract = b.MemberImport("/Script/Engine", "KismetMathLibrary", "Subtract_VectorVector");
+        var eventClass = b.eventClass = b.ClassImport("/Script/mucha", "CPP_BtlSequencerEvent");
+        var parameter = b.parameter = StageEventParameter(asset, fn);
+        var props = b.props = SchemaProps(m, "BTL_SEQUENCE_PARAMETER");
         /// Bind only the exact schema present in this donor.
         if (StructName(asset, template.Struct) != "BTL_SEQUENCE_PARAMETER" ||
             template.Value.Length != props.Count)
             throw new InvalidDataException("NativeStageCamera requires complete native battle-event schema");
-        var addIndex = ts("Camera_SetLookAtTarget_AddLocation");
+        var addIndex = b.addIndex = b.FieldIndex("Camera_SetLookAtTarget_AddLocation");
         var carrier = new EX_StructConst
         {
             Struct = template.Struct,
             StructSize = template.StructSize,
-            Value = template.Value.Select(tt).ToArray()
+            Value = template.Value.Select(b.ZeroField).ToArray()
         };
         SetPath(asset, m, carrier, "EventType", "CameraSetLookAtTarget");
         SetPath(asset, m, carrier, "Camera_SetLookAtTarget_Id", -1);
@@ -59,20 +60,20 @@ public static partial class KismetTools
             SetPath(asset, m, carrier, "Camera_SetLookAtTarget_EasingSteps", 1);
         }
         carrier.Value[addIndex] = participants
-            ? fc(ti("/Script/Engine", "KismetMathLibrary", "Multiply_VectorFloat"),
-                fc(subtract, tr(tm()), tr(tq())), new EX_DoubleConst { Value = 0.5 })
-            : fc(subtract, fc(add, tr(tm()), new EX_VectorConst { Value = offset }), tr(tq()));
+            ? fc(b.MemberImport("/Script/Engine", "KismetMathLibrary", "Multiply_VectorFloat"),
+                fc(subtract, b.Location(b.Unit()), b.Location(b.FirstTarget())), new EX_DoubleConst { Value = 0.5 })
+            : fc(subtract, fc(add, b.Location(b.Unit()), new EX_VectorConst { Value = offset }), b.Location(b.FirstTarget()));
         KismetExpression[] code =
         [
-            new EX_JumpIfNot { BooleanExpression = fc(valid, tl()) },
-            new EX_JumpIfNot { BooleanExpression = fc(valid, tm()) },
-            new EX_JumpIfNot { BooleanExpression = fc(validIndex, tp(), new EX_IntZero()) },
-            new EX_JumpIfNot { BooleanExpression = fc(valid, tq()) },
-            new EX_JumpIfNot { BooleanExpression = fc(valid, to("m_pCamera")) },
+            new EX_JumpIfNot { BooleanExpression = fc(valid, b.Parameter()) },
+            new EX_JumpIfNot { BooleanExpression = fc(valid, b.Unit()) },
+            new EX_JumpIfNot { BooleanExpression = fc(validIndex, b.TargetUnitList(), new EX_IntZero()) },
+            new EX_JumpIfNot { BooleanExpression = fc(valid, b.FirstTarget()) },
+            new EX_JumpIfNot { BooleanExpression = fc(valid, b.EventMember("m_pCamera")) },
             new EX_LocalVirtualFunction
             {
                 VirtualFunctionName = FName.FromString(asset, "SeqBattleEvent"),
-                Parameters = [tl(), carrier]
+                Parameters = [b.Parameter(), carrier]
             },
             new EX_Return { ReturnExpression = new EX_Nothing() },
             new EX_EndOfScript()

@@ -179,23 +179,25 @@ public static partial class KismetTools
         }
         void GLocal(string name, FProperty property, string type, int size)
         {
-            if (!addLocals || fn.LoadedProperties.Any(p => p.Name.ToString() == name)) return;
-            property.Name = FName.FromString(asset, name);
+            if (!addLocals || fn.LoadedProperties.Any(p => p.Name.ToString() == FramingPrefix + name)) return;
+            property.Name = FName.FromString(asset, FramingPrefix + name);
             property.SerializedType = FName.FromString(asset, type);
             property.ElementSize = size;
             fn.LoadedProperties = fn.LoadedProperties.Append(property).ToArray();
         }
         KismetPropertyPointer Pointer(FPackageIndex owner, string name) => new KismetPropertyPointer(new FFieldPath(new[] { FName.FromString(asset, name) }, owner));
-        KismetPropertyPointer LocalPointer(string name) => Pointer(FPackageIndex.FromExport(asset.Exports.IndexOf(fn)), name);
+        KismetPropertyPointer LocalPointer(string name) => Pointer(FPackageIndex.FromExport(asset.Exports.IndexOf(fn)), FramingPrefix + name);
         KismetExpression Fr(string name) => new EX_LocalVariable { Variable = LocalPointer(name) };
         KismetExpression Member(KismetExpression target, FPackageIndex owner, string name) =>
-            new EX_Context { ObjectExpression = target, RValuePointer = Pointer(owner, name), ContextExpression = new EX_InstanceVariable { Variable = Pointer(owner, name) } };
+            Ctx(target, new EX_InstanceVariable { Variable = Pointer(owner, name) }, Pointer(owner, name));
         KismetExpression Fl(KismetExpression value, FPackageIndex structType, string name) =>
             new EX_StructMemberContext { StructMemberExpression = Pointer(structType, name), StructExpression = value };
         KismetExpression Call(string name, params KismetExpression[] parameters) =>
             new EX_CallMath { StackNode = funcRef("/Script/Engine", "KismetMathLibrary", name), Parameters = parameters };
         KismetExpression Invoke(KismetExpression target, FPackageIndex function, params KismetExpression[] parameters) =>
-            new EX_Context { ObjectExpression = target, RValuePointer = Pointer(function, "ReturnValue"), ContextExpression = new EX_FinalFunction { StackNode = function, Parameters = parameters } };
+            Ctx(target, new EX_FinalFunction { StackNode = function, Parameters = parameters }, Pointer(function, "ReturnValue"));
+        EX_Context_FailSilent Ctx(KismetExpression obj, KismetExpression rhs, KismetPropertyPointer result) =>
+            new EX_Context_FailSilent { ObjectExpression = obj, ContextExpression = rhs, RValuePointer = result, PropertyType = default, Offset = checked((uint)AuraBytes(asset, new[] { rhs }).Item2) };
         KismetExpression Add(KismetExpression x, KismetExpression y) => Call("Add_DoubleDouble", x, y);
         KismetExpression Sub(KismetExpression x, KismetExpression y) => Call("Subtract_DoubleDouble", x, y);
         KismetExpression Mul(KismetExpression x, KismetExpression y) => Call("Multiply_DoubleDouble", x, y);
@@ -203,16 +205,16 @@ public static partial class KismetTools
         KismetExpression Dot(KismetExpression x, KismetExpression y) => Call("Dot_VectorVector", x, y);
         void Positive(KismetExpression value) => Guard(Call("Greater_DoubleDouble", value, ew(0)));
         uint Offset() => (uint)AuraBytes(asset, code.ToArray()).Item2;
-        int N(string name) => props.IndexOf(name);
-        KismetExpression EventLocal() => Fr(parameter);
-        KismetExpression CameraActor() => Member(EventLocal(), eventClass, "CameraActor");
+        int N(string name) => props.FindIndex(p => p.Name == name);
+        KismetExpression EventLocal() => new EX_LocalVariable { Variable = Pointer(parameter.Item1, parameter.Item2) };
+        KismetExpression CameraActor() => Member(EventLocal(), eventClass, "m_pCamera");
         KismetExpression Cl() => Invoke(CameraActor(), getCine);
-        KismetExpression Targets() => Member(EventLocal(), eventClass, "TargetUnitIds");
-        KismetExpression Participant() => ev(getter, EventLocal(), targetsShot ? new EX_ArrayGetByRef { ArrayVariable = Targets(), ArrayIndex = Fr("Index") } : Fr("UnitId"));
-        KismetExpression ParticipantMesh() => Member(Participant(), unitClass, "Mesh");
+        KismetExpression Targets() => Member(EventLocal(), eventClass, "m_TargetUnitList");
+        KismetExpression Participant() => targetsShot ? new EX_ArrayGetByRef { ArrayVariable = Targets(), ArrayIndex = Fr("Index") } : ev(getter, Fr("UnitId"), new EX_False());
+        KismetExpression ParticipantMesh() => Member(Participant(), unitClass, "m_pSsPlayerComponent");
         EX_StructConst event_(string type, string group)
         {
-            var e = new EX_StructConst { Struct = template.Struct, StructSize = template.StructSize, Value = template.Value.ToArray() };
+            var e = new EX_StructConst { Struct = template.Struct, StructSize = template.StructSize, Value = template.Value.Select((x, i) => i == N("Camera_SetViewLocation_Location") ? (KismetExpression)new EX_VectorConst { Value = new FVector(0, 0, 0) } : i == N("Camera_SetZoomInOut_Value") ? new EX_FloatConst { Value = 0 } : ZeroStageConstant(asset, x)).ToArray() };
             SetPath(asset, m, e, "EventType", type);
             SetPath(asset, m, e, group, true);
             return e;

@@ -9,10 +9,9 @@ using UAssetAPI.FieldTypes;
 using UAssetAPI.Kismet.Bytecode;
 using UAssetAPI.Kismet.Bytecode.Expressions;
 using UAssetAPI.UnrealTypes;
-namespace CALVAVIODtUI;
 public static partial class KismetTools
 {
-    private sealed partial class at
+    private sealed partial class NativeResonanceVisibility
     {
         internal void AddObjectArray(string n, FPackageIndex cls)
         {
@@ -25,7 +24,7 @@ public static partial class KismetTools
             inner.PropertyClass = cls;
             inner.RepNotifyFunc = FName.FromString(asset, "None");
             array.Inner = inner;
-            oi(n, array, "ArrayProperty", 16);
+            Local(n, array, "ArrayProperty", 16);
             var existing = ((FArrayProperty)fn.LoadedProperties.Single(p => p.Name.ToString() == ResonanceVisibilityPrefix + n)).Inner as FObjectProperty;
             if (existing == null || existing.PropertyClass.Index != cls.Index || existing.ElementSize != 8 || existing.ArrayDim != EArrayDim.TArray || existing.PropertyFlags != EPropertyFlags.CPF_None)
                 throw new InvalidDataException("Malformed NativeResonanceVisibility array " + n);
@@ -48,7 +47,7 @@ public static partial class KismetTools
         }
 
         internal void RemoveLast(string n) =>
-            code.Add(ey(no("Array_Remove"), new KismetExpression[] { nt(n), ey(no("Array_LastIndex"), new KismetExpression[] { nt(n) }) }));
+            code.Add(ey(Arr("Array_Remove"), new KismetExpression[] { L(n), ey(Arr("Array_LastIndex"), new KismetExpression[] { L(n) }) }));
     }
 
     private sealed class az

@@ -112,22 +112,22 @@ public static partial class KismetTools
 	}
 	private static KismetExpression[] AuraCode(UAsset asset,int unitId,bool visible,out List<FPackageIndex> dependencies)
 	{
-		var b = new bm { asset=asset, unitId=unitId, refs=new List<FPackageIndex>() };
-		b.getter = b.si("/Script/mucha","CPP_BFL_Battle",AuraGetter);
-		var valid = b.si("/Script/Engine","KismetSystemLibrary","IsValid");
-		var index = b.si("/Script/Engine","KismetArrayLibrary","Array_IsValidIndex");
-		var equal = b.si("/Script/Engine","KismetMathLibrary","EqualEqual_ObjectObject");
-		var getAsset = b.si("/Script/Niagara","NiagaraComponent","GetAsset");
-		var setVisibility = b.si("/Script/Engine","SceneComponent","SetVisibility");
-		b.unitClass = b.sh("/Script/mucha","CPP_BtlUnit");
-		b.entryStruct = b.sf("/Script/CoreUObject","SsNiagaraData","ScriptStruct",b.sg("/Script/mucha"));
-		var system = b.sf("/Script/Niagara",AuraAssetName,"NiagaraSystem",b.sg(AuraAssetPackage));
+		var b = new NiagaraAccess { asset=asset, unitId=unitId, refs=new List<FPackageIndex>() };
+		b.getter = b.MemberImport("/Script/mucha","CPP_BFL_Battle",AuraGetter);
+		var valid = b.MemberImport("/Script/Engine","KismetSystemLibrary","IsValid");
+		var index = b.MemberImport("/Script/Engine","KismetArrayLibrary","Array_IsValidIndex");
+		var equal = b.MemberImport("/Script/Engine","KismetMathLibrary","EqualEqual_ObjectObject");
+		var getAsset = b.MemberImport("/Script/Niagara","NiagaraComponent","GetAsset");
+		var setVisibility = b.MemberImport("/Script/Engine","SceneComponent","SetVisibility");
+		b.unitClass = b.ClassImport("/Script/mucha","CPP_BtlUnit");
+		b.entryStruct = b.FindOrAddImport("/Script/CoreUObject","SsNiagaraData","ScriptStruct",b.PackageImport("/Script/mucha"));
+		var system = b.FindOrAddImport("/Script/Niagara",AuraAssetName,"NiagaraSystem",b.PackageImport(AuraAssetPackage));
 		var h = new KismetExpression[] {
-			new EX_JumpIfNot { BooleanExpression = fb(valid,b.sm()) },
-			new EX_JumpIfNot { BooleanExpression = fb(index,b.so(),new EX_IntZero()) },
-			new EX_JumpIfNot { BooleanExpression = fb(valid,b.sp()) },
-			new EX_JumpIfNot { BooleanExpression = fb(equal,b.sn(b.sp(),new EX_FinalFunction { StackNode=getAsset, Parameters=Array.Empty<KismetExpression>() },b.sj(getAsset,new[]{"ReturnValue"})),new EX_ObjectConst { Value=system }) },
-			b.sn(b.sp(),new EX_FinalFunction { StackNode=setVisibility, Parameters=new KismetExpression[]{ visible ? new EX_True() : (KismetExpression)new EX_False(), new EX_True() }},null),
+			new EX_JumpIfNot { BooleanExpression = fb(valid,b.Unit()) },
+			new EX_JumpIfNot { BooleanExpression = fb(index,b.NiagaraDatas(),new EX_IntZero()) },
+			new EX_JumpIfNot { BooleanExpression = fb(valid,b.NiagaraComponent()) },
+			new EX_JumpIfNot { BooleanExpression = fb(equal,b.Context(b.NiagaraComponent(),new EX_FinalFunction { StackNode=getAsset, Parameters=Array.Empty<KismetExpression>() },b.Pointer(getAsset,new[]{"ReturnValue"})),new EX_ObjectConst { Value=system }) },
+			b.Context(b.NiagaraComponent(),new EX_FinalFunction { StackNode=setVisibility, Parameters=new KismetExpression[]{ visible ? new EX_True() : (KismetExpression)new EX_False(), new EX_True() }},null),
 			new EX_Return { ReturnExpression=new EX_Nothing() },
 			new EX_EndOfScript()
 		};

@@ -26,52 +26,53 @@ public static partial class KismetTools
                 => !unused.Contains(p.Name.ToString()))];
         }
         var refs = new List<FPackageIndex>();
-        var actorClass = RefObject(asset, refs, "/Script/Engine", "Actor");
-        var battleClass = RefObject(asset, refs, "/Script/mucha", "CPP_BtlUnit");
-        var eventClass = RefObject(asset, refs, "/Script/mucha", "CPP_BtlSequencerEvent");
-        var jobClass = RefObject(asset, refs, "/Script/mucha", "CPP_BtlJob");
-        var generated = RefStruct(asset, refs, "/Script/mucha", "BTL_GENERATED_SPRITESTUDIO_ACTOR_INSTANCE");
-        var playerClass = RefObject(asset, refs, "/Script/SpriteStudio6", "SsPlayerComponent");
-        var managerClass = RefObject(asset, refs, "/Script/Engine", "PlayerCameraManager");
-        var vectorStruct = RefStruct(asset, refs, "/Script/CoreUObject", "Vector");
-        var vector2Struct = RefStruct(asset, refs, "/Script/CoreUObject", "Vector2D");
-        var hitStruct = RefStruct(asset, refs, "/Script/Engine", "HitResult");
-        var isValid = RefMath(asset, refs, "/Script/Engine", "KismetSystemLibrary", "IsValid");
-        var isValidIndex = RefMath(asset, refs, "/Script/Engine", "KismetArrayLibrary", "Array_IsValidIndex");
-        var lastIndex = RefMath(asset, refs, "/Script/Engine", "KismetArrayLibrary", "Array_LastIndex");
-        var arrayRemove = RefMath(asset, refs, "/Script/Engine", "KismetArrayLibrary", "Array_Remove");
-        var allActors = RefMath(asset, refs, "/Script/Engine", "GameplayStatics", "GetAllActorsOfClass");
-        var bounds = RefMath(asset, refs, "/Script/Engine", "KismetSystemLibrary", "GetComponentBounds");
-        var getCamera = RefMath(asset, refs, "/Script/Engine", "GameplayStatics", "GetPlayerCameraManager");
-        var viewport = RefMath(asset, refs, "/Script/UMG", "WidgetLayoutLibrary", "GetViewportSize");
-        var getSs = RefMath(asset, refs, "/Script/SpriteStudio6", "SsPlayerActor", "GetSsPlayer");
-        var getFov = RefMath(asset, refs, "/Script/Engine", "PlayerCameraManager", "GetFOVAngle");
-        var getCameraLocation = RefMath(asset, refs, "/Script/Engine", "PlayerCameraManager", "GetCameraLocation");
-        var getCameraRotation = RefMath(asset, refs, "/Script/Engine", "PlayerCameraManager", "GetCameraRotation");
-        var attach = RefMath(asset, refs, "/Script/Engine", "SceneComponent", "K2_AttachToComponent");
-        var detach = RefMath(asset, refs, "/Script/Engine", "SceneComponent", "SetAbsolute");
-        var setLocation = RefMath(asset, refs, "/Script/Engine", "SceneComponent", "K2_SetRelativeLocationAndRotation");
-        var setScale = RefMath(asset, refs, "/Script/Engine", "SceneComponent", "SetRelativeScale3D");
-        var parameter = StageEventParameter(asset, fn);
+        var b = new az { @set = set, asset = asset, refs = refs, fn = fn, addLocals = addLocals };
+        var actorClass = b.ImportClass("/Script/Engine", "Actor");
+        var battleClass = b.battleClass = b.ImportClass("/Script/mucha", "CPP_BtlUnit");
+        b.eventClass = b.ImportClass("/Script/mucha", "CPP_BtlSequencerEvent");
+        b.jobClass = b.ImportClass("/Script/mucha", "CPP_BtlJob");
+        b.generated = b.ImportStruct("/Script/mucha", "BTL_GENERATED_SPRITESTUDIO_ACTOR_INSTANCE");
+        b.playerClass = b.ImportClass("/Script/SpriteStudio6", "SsPlayerComponent");
+        b.managerClass = b.ImportClass("/Script/Engine", "PlayerCameraManager");
+        var vectorStruct = b.ImportStruct("/Script/CoreUObject", "Vector");
+        var vector2Struct = b.vector2 = b.ImportStruct("/Script/CoreUObject", "Vector2D");
+        var hitStruct = b.ImportStruct("/Script/Engine", "HitResult");
+        var isValid = b.ImportFunction("/Script/Engine", "KismetSystemLibrary", "IsValid");
+        var isValidIndex = b.ImportFunction("/Script/Engine", "KismetArrayLibrary", "Array_IsValidIndex");
+        var lastIndex = b.lastIndex = b.ImportFunction("/Script/Engine", "KismetArrayLibrary", "Array_LastIndex");
+        var arrayRemove = b.ImportFunction("/Script/Engine", "KismetArrayLibrary", "Array_Remove");
+        var allActors = b.ImportFunction("/Script/Engine", "GameplayStatics", "GetAllActorsOfClass");
+        var bounds = b.ImportFunction("/Script/Engine", "KismetSystemLibrary", "GetComponentBounds");
+        b.getCamera = b.ImportFunction("/Script/Engine", "GameplayStatics", "GetPlayerCameraManager");
+        var viewport = b.ImportFunction("/Script/UMG", "WidgetLayoutLibrary", "GetViewportSize");
+        b.getSs = b.ImportFunction("/Script/SpriteStudio6", "SsPlayerActor", "GetSsPlayer");
+        b.getFov = b.ImportFunction("/Script/Engine", "PlayerCameraManager", "GetFOVAngle");
+        var getCameraLocation = b.ImportFunction("/Script/Engine", "PlayerCameraManager", "GetCameraLocation");
+        b.getCameraRotation = b.ImportFunction("/Script/Engine", "PlayerCameraManager", "GetCameraRotation");
+        var attach = b.ImportFunction("/Script/Engine", "SceneComponent", "K2_AttachToComponent");
+        var detach = b.ImportFunction("/Script/Engine", "SceneComponent", "SetAbsolute");
+        var setLocation = b.ImportFunction("/Script/Engine", "SceneComponent", "K2_SetRelativeLocationAndRotation");
+        var setScale = b.ImportFunction("/Script/Engine", "SceneComponent", "SetRelativeScale3D");
+        b.parameter = StageEventParameter(asset, fn);
         foreach (var name in ScreenNumbers.Concat(["Depth", "IsRear"]))
         {
-            AddLocal(name, new FGenericProperty(), "DoubleProperty", 8);
+            b.AddLocal(name, new FGenericProperty(), "DoubleProperty", 8);
         }
         if (set.ContainsKey("NativeScreenPlane_Cover")) {
-            AddLocal("Cover", new FGenericProperty(), "DoubleProperty", 8);
+            b.AddLocal("Cover", new FGenericProperty(), "DoubleProperty", 8);
         }
         if (set.ContainsKey("NativeScreenPlane_VisionUnitId")) {
-            AddLocal("VisionUnitId", new FGenericProperty(), "IntProperty", 4);
+            b.AddLocal("VisionUnitId", new FGenericProperty(), "IntProperty", 4);
         }
         if (set.ContainsKey("NativeScreenPlane_ViewportRise")) {
-            AddLocal("ViewportRise", new FGenericProperty(), "DoubleProperty", 8);
+            b.AddLocal("ViewportRise", new FGenericProperty(), "DoubleProperty", 8);
         }
-        AddLocal("Index", new FGenericProperty(), "IntProperty", 4);
-        AddLocal("Viewport", new FStructProperty {Struct = vector2Struct}, "StructProperty", 16);
-        AddLocal("Origin", new FStructProperty {Struct = vectorStruct}, "StructProperty", 24);
-        AddLocal("Extent", new FStructProperty {Struct = vectorStruct}, "StructProperty", 24);
-        AddLocal("Radius", new FGenericProperty(), "FloatProperty", 4);
-        AddLocal("Sweep", new FStructProperty {Struct = hitStruct}, "StructProperty", 256);
+        b.AddLocal("Index", new FGenericProperty(), "IntProperty", 4);
+        b.AddLocal("Viewport", new FStructProperty {Struct = vector2Struct}, "StructProperty", 16);
+        b.AddLocal("Origin", new FStructProperty {Struct = vectorStruct}, "StructProperty", 24);
+        b.AddLocal("Extent", new FStructProperty {Struct = vectorStruct}, "StructProperty", 24);
+        b.AddLocal("Radius", new FGenericProperty(), "FloatProperty", 4);
+        b.AddLocal("Sweep", new FStructProperty {Struct = hitStruct}, "StructProperty", 256);
         var actors = new FArrayProperty { Inner = new FObjectProperty {
             Name = FName.FromString(asset, ScreenPrefix + "Actors"),
             SerializedType = FName.FromString(asset, "ObjectProperty"),
@@ -80,7 +81,7 @@ public static partial class KismetTools
             PropertyClass = actorClass,
             RepNotifyFunc = FName.FromString(asset, "None")
         } };
-        AddLocal("Actors", actors, "ArrayProperty", 16);
+        b.AddLocal("Actors", actors, "ArrayProperty", 16);
         var actorList = (FArrayProperty)fn.LoadedProperties.Single(p => p.Name.ToString() ==
             ScreenPrefix + "Actors");
         if (actorList.Inner is not FObjectProperty actorItem
@@ -96,138 +97,138 @@ public static partial class KismetTools
         {
             throw new InvalidDataException("NativeScreenPlane requires initialized local storage");
         }
-        var code = new List<KismetExpression>();
+        var code = b.code = new List<KismetExpression>();
         var earlyExits = new List<EX_JumpIfNot>();
         foreach (var name in ScreenNumbers)
         {
-            code.Add(Set(name, Double(set.Value<double>("NativeScreenPlane_" + name))));
+            code.Add(b.Let(name, fa(set.Value<double>("NativeScreenPlane_" + name))));
         }
         var rear = set.Value<bool>("NativeScreenPlane_IsRear");
-        code.Add(Set("IsRear", Double(rear ? 1 : 0)));
+        code.Add(b.Let("IsRear", fa(rear ? 1 : 0)));
         if (set.ContainsKey("NativeScreenPlane_Cover")) {
-            code.Add(Set("Cover", Double(set.Value<bool>("NativeScreenPlane_Cover") ? 1 : 0)));
+            code.Add(b.Let("Cover", fa(set.Value<bool>("NativeScreenPlane_Cover") ? 1 : 0)));
         }
         if (set.ContainsKey("NativeScreenPlane_VisionUnitId")) {
-            code.Add(Set("VisionUnitId", new EX_IntConst {
+            code.Add(b.Let("VisionUnitId", new EX_IntConst {
                 Value = set.Value<int>("NativeScreenPlane_VisionUnitId")
             }));
         }
         if (set.ContainsKey("NativeScreenPlane_ViewportRise")) {
-            code.Add(Set("ViewportRise", Double(set.Value<double>("NativeScreenPlane_ViewportRise"))));
+            code.Add(b.Let("ViewportRise", fa(set.Value<double>("NativeScreenPlane_ViewportRise"))));
         }
-        Guard(M(isValid, Context()), earlyExits);
-        Guard(M(isValid, ReadParameter()), earlyExits);
-        Guard(M(isValid, CameraManager()), earlyExits);
-        Guard(M(isValid, OwningAura()), earlyExits);
-        code.Add(Set("Viewport", M(viewport, Context())));
-        Guard(Greater(ViewportAxis("X"), Double(0)), earlyExits);
-        Guard(Greater(ViewportAxis("Y"), Double(0)), earlyExits);
-        Guard(Greater(CameraFov(), Double(0.01)), earlyExits);
-        Guard(MM("Less_DoubleDouble", CameraFov(), Double(179)), earlyExits);
-        code.Add(Set("Depth", Prop("FrontDepth")));
+        b.AddJumpIfNot(Call(isValid, b.Parameter()), earlyExits);
+        b.AddJumpIfNot(Call(isValid, b.Job()), earlyExits);
+        b.AddJumpIfNot(Call(isValid, b.Camera()), earlyExits);
+        b.AddJumpIfNot(Call(isValid, b.TransformComponent()), earlyExits);
+        code.Add(b.Let("Viewport", Call(viewport, b.Parameter())));
+        b.AddJumpIfNot(b.Greater(b.Viewport("X"), fa(0)), earlyExits);
+        b.AddJumpIfNot(b.Greater(b.Viewport("Y"), fa(0)), earlyExits);
+        b.AddJumpIfNot(b.Greater(b.Fov(), fa(0.01)), earlyExits);
+        b.AddJumpIfNot(Call(b.MathFunction("Less_DoubleDouble"), b.Fov(), fa(179)), earlyExits);
+        code.Add(b.Let("Depth", b.LocalVariable("FrontDepth")));
         if (rear)
         {
-            code.Add(M(allActors, Context(), new EX_ObjectConst{Value = battleClass}, Prop("Actors")));
-            var rearLoop = Offset();
+            code.Add(Call(allActors, b.Parameter(), new EX_ObjectConst{Value = battleClass}, b.LocalVariable("Actors")));
+            var rearLoop = b.Offset();
             var rearExits = new List<EX_JumpIfNot>();
             var farWithout = new EX_JumpIfNot {
-                BooleanExpression = M(isValidIndex, Prop("Actors"), new EX_IntZero())
+                BooleanExpression = Call(isValidIndex, b.LocalVariable("Actors"), new EX_IntZero())
             };
             code.Add(farWithout);
-            Guard(M(isValid, EditorAura()), rearExits);
-            Guard(M(isValid, TransformComponent()), rearExits);
-            code.Add(M(bounds, TransformComponent(), Prop("Origin"), Prop("Extent"), Prop("Radius")));
-            var extent = MM("Add_DoubleDouble",
-                MM("Dot_VectorVector",
-                    MM("Subtract_VectorVector", Prop("Origin"),
-                        CallInContext(CameraManager(), getCameraLocation, [])),
-                    ReferenceCameraAway()),
-                MM("Dot_VectorVector",
-                    MM("Vector_GetAbs", ReferenceCameraAway()),
-                    Prop("Extent")));
-            code.Add(Set("Depth", MM("FMax", Prop("Depth"),
-                MM("Add_DoubleDouble", extent, Prop("RearMargin")))));
-            var withoutReferences = Offset();
+            b.AddJumpIfNot(Call(isValid, b.LastActor()), rearExits);
+            b.AddJumpIfNot(Call(isValid, b.PlayerComponent()), rearExits);
+            code.Add(Call(bounds, b.PlayerComponent(), b.LocalVariable("Origin"), b.LocalVariable("Extent"), b.LocalVariable("Radius")));
+            var extent = Call(b.MathFunction("Add_DoubleDouble"),
+                Call(b.MathFunction("Dot_VectorVector"),
+                    Call(b.MathFunction("Subtract_VectorVector"), b.LocalVariable("Origin"),
+                        b.CallFinal(b.Camera(), getCameraLocation, [])),
+                    b.CameraForward()),
+                Call(b.MathFunction("Dot_VectorVector"),
+                    Call(b.MathFunction("Vector_GetAbs"), b.CameraForward()),
+                    b.LocalVariable("Extent")));
+            code.Add(b.Let("Depth", Call(b.MathFunction("FMax"), b.LocalVariable("Depth"),
+                Call(b.MathFunction("Add_DoubleDouble"), extent, b.LocalVariable("RearMargin")))));
+            var withoutReferences = b.Offset();
             foreach (var exit in rearExits)
             {
                 exit.CodeOffset = withoutReferences;
             }
-            code.Add(M(arrayRemove, Prop("Actors"), M(lastIndex, Prop("Actors"))));
+            code.Add(Call(arrayRemove, b.LocalVariable("Actors"), Call(lastIndex, b.LocalVariable("Actors"))));
             code.Add(new EX_Jump { CodeOffset = rearLoop });
-            farWithout.CodeOffset = Offset();
+            farWithout.CodeOffset = b.Offset();
         }
-        code.Add(Set("Index", new EX_IntZero()));
-        var loopNext = Offset();
-        Guard(M(isValidIndex, ScreenActors(), Prop("Index")), earlyExits);
+        code.Add(b.Let("Index", new EX_IntZero()));
+        var loopNext = b.Offset();
+        b.AddJumpIfNot(Call(isValidIndex, b.GeneratedDatas(), b.LocalVariable("Index")), earlyExits);
         var otherActor = new List<EX_JumpIfNot>();
-        Guard(MM("EqualEqual_NameName", ActorField("spriteStudioID"), new EX_NameConst {
+        b.AddJumpIfNot(Call(b.MathFunction("EqualEqual_NameName"), b.GeneratedMember("spriteStudioID"), new EX_NameConst {
             Value = FName.FromString(asset, set.Value<string>("NativeScreenPlane_Id"))
         }), otherActor);
-        Guard(M(isValid, ActorField("ssActor")), earlyExits);
-        Guard(M(isValid, Owner()), earlyExits);
+        b.AddJumpIfNot(Call(isValid, b.GeneratedMember("ssActor")), earlyExits);
+        b.AddJumpIfNot(Call(isValid, b.SsActor()), earlyExits);
         if (set.ContainsKey("NativeScreenPlane_VisionUnitId")) {
-            var source = M(RefMath(asset, refs, "/Script/mucha",
+            var source = Call(b.ImportFunction("/Script/mucha",
                 "CPP_BFL_Battle", AuraGetter),
-                Prop("VisionUnitId"), new EX_False());
-            var aura = AccessObject(source, RefObject(asset, refs, "/Script/mucha", "CPP_Unit"),
+                b.LocalVariable("VisionUnitId"), new EX_False());
+            var aura = b.Member(source, b.ImportClass("/Script/mucha", "CPP_Unit"),
                 "m_pSsPlayerComponent");
             var auraTargets = new List<EX_JumpIfNot>();
-            Guard(M(isValid, source), auraTargets);
-            Guard(M(isValid, aura), auraTargets);
-            code.Add(InContext(Owner(), new EX_FinalFunction {
-                StackNode = RefMath(asset, refs, "/Script/Engine", "PrimitiveComponent",
+            b.AddJumpIfNot(Call(isValid, source), auraTargets);
+            b.AddJumpIfNot(Call(isValid, aura), auraTargets);
+            code.Add(b.Context(b.SsActor(), new EX_FinalFunction {
+                StackNode = b.ImportFunction("/Script/Engine", "PrimitiveComponent",
                     "SetTranslucentSortPriority"),
-                Parameters = [MM("Subtract_IntInt",
-                    AccessObject(aura, RefObject(asset, refs, "/Script/Engine", "PrimitiveComponent"),
+                Parameters = [Call(b.MathFunction("Subtract_IntInt"),
+                    b.Member(aura, b.ImportClass("/Script/Engine", "PrimitiveComponent"),
                         "TranslucencySortPriority"),
                     new EX_IntConst { Value = rear ? 2 : 1 })]
             }, null));
             foreach (var exit in auraTargets)
             {
-                exit.CodeOffset = Offset();
+                exit.CodeOffset = b.Offset();
             }
         }
-        Guard(Greater(CameraDistance(), Double(0.0001)), earlyExits);
-        Guard(CallInContext(Owner(), attach, [
-            OwningAura(),
+        b.AddJumpIfNot(b.Greater(b.UnitsPerPixel(), fa(0.0001)), earlyExits);
+        b.AddJumpIfNot(b.CallFinal(b.SsActor(), attach, [
+            b.TransformComponent(),
             new EX_NameConst { Value = FName.FromString(asset, "None") },
             new EX_ByteConst { Value = 2 },
             new EX_ByteConst { Value = 2 },
             new EX_ByteConst { Value = 2 },
             new EX_False()
         ]), earlyExits);
-        code.Add(InContext(Owner(), new EX_FinalFunction {
+        code.Add(b.Context(b.SsActor(), new EX_FinalFunction {
             StackNode = detach,
             Parameters = [new EX_False(), new EX_False(), new EX_False()]
         }, null));
-        code.Add(InContext(Owner(), new EX_FinalFunction {
+        code.Add(b.Context(b.SsActor(), new EX_FinalFunction {
             StackNode = setLocation,
             Parameters = [
-                MM("MakeVector", Prop("Depth"), Double(0),
+                Call(b.MathFunction("MakeVector"), b.LocalVariable("Depth"), fa(0),
                     set.ContainsKey("NativeScreenPlane_ViewportRise")
-                    ? Multiply(Prop("ViewportRise"),
-                        Multiply(PlaneWidth(), Divide(ViewportAxis("Y"), ViewportAxis("X"))))
-                    : Double(0)),
+                    ? b.Multiply(b.LocalVariable("ViewportRise"),
+                        b.Multiply(b.PlaneWidth(), b.Divide(b.Viewport("Y"), b.Viewport("X"))))
+                    : fa(0)),
                 new EX_RotationConst { Value = new FRotator(0f, 0f, 0f) },
                 new EX_False(),
-                Prop("Sweep"),
+                b.LocalVariable("Sweep"),
                 new EX_True()
             ]
         }, null));
-        code.Add(InContext(Owner(), new EX_FinalFunction {
+        code.Add(b.Context(b.SsActor(), new EX_FinalFunction {
             StackNode = setScale,
-            Parameters = [MM("MakeVector", Double(1), PlaneScale("X"), PlaneScale("Y"))]
+            Parameters = [Call(b.MathFunction("MakeVector"), fa(1), b.AxisScale("X"), b.AxisScale("Y"))]
         }, null));
         var placed = new EX_Jump();
         code.Add(placed);
-        var nextActor = Offset();
+        var nextActor = b.Offset();
         foreach (var exit in otherActor)
         {
             exit.CodeOffset = nextActor;
         }
-        code.Add(Set("Index", MM("Add_IntInt", Prop("Index"), new EX_IntConst { Value = 1 })));
+        code.Add(b.Let("Index", Call(b.MathFunction("Add_IntInt"), b.LocalVariable("Index"), new EX_IntConst { Value = 1 })));
         code.Add(new EX_Jump { CodeOffset = loopNext });
-        var end = Offset();
+        var end = b.Offset();
         placed.CodeOffset = end;
         foreach (var exit in earlyExits)
         {

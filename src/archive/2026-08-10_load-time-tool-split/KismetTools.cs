@@ -52,7 +52,7 @@ public static partial class KismetTools
 
         internal FPackageIndex MathFunction(string name, ref KismetTools.bk math)
         {
-            return rb(math.mathClass, "KismetMathLibrary", name);
+            return ImportFunction(math.mathClass, "KismetMathLibrary", name);
         }
     }
 

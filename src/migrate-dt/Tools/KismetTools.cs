@@ -7,7 +7,6 @@ using UAssetAPI;
 using UAssetAPI.Kismet;
 using UAssetAPI.Kismet.Bytecode;
 using UAssetAPI.Kismet.Bytecode.Expressions;
-using UAssetAPI.StructTypes;
 using UAssetAPI.Unversioned;
 using UAssetAPI.UnrealTypes;
 
@@ -40,12 +39,12 @@ public static partial class KismetTools
         {
             KismetExpression c = obj;
             EX_InstanceVariable eX_InstanceVariable = new EX_InstanceVariable();
-            eX_InstanceVariable.Variable = vm(cls, n);
-            return vq(c, eX_InstanceVariable, vm(cls, n));
+            eX_InstanceVariable.Variable = Pointer(cls, n);
+            return vq(c, eX_InstanceVariable, Pointer(cls, n));
         }
         internal KismetExpression vs()
         {
-            return vr(vo(), eventClass, "m_TargetUnitList");
+            return vr(Parameter(), eventClass, "m_TargetUnitList");
         }
         internal KismetExpression vt()
         {
@@ -67,7 +66,7 @@ public static partial class KismetTools
             {
                 StackNode = f,
                 Parameters = args
-            }, vm(f, "ReturnValue"));
+            }, Pointer(f, "ReturnValue"));
         }
 
         internal KismetExpression vw()

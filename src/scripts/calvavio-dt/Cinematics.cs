@@ -225,4 +225,25 @@ public static partial class KismetTools
 
     internal static EX_CallMath fd(FPackageIndex f, params KismetExpression[] args)
         => new() { StackNode = f, Parameters = args };
+
+    static EX_CallMath Call(FPackageIndex f, params KismetExpression[] args)
+        => new() { StackNode = f, Parameters = args };
+
+    static List<UsmapProperty> SchemaProps(Usmap m, string structName) => Ss6Reader.Schema(m, structName);
+
+    static string StructName(UAsset asset, FPackageIndex index)
+        => index.IsImport() ? index.ToImport(asset).ObjectName.ToString() : index.IsExport() ? index.ToExport(asset).ObjectName.ToString() : null;
+
+    // Enum entries by their short name (the part after "::" when the mappings store "E::V").
+    static string EnumName(Usmap m, UsmapPropertyData pd, long v)
+        => pd is UsmapEnumData e && m.EnumMap.TryGetValue(e.Name, out var en) && en.Values.TryGetValue(v, out var name)
+            ? name[(name.LastIndexOf("::") is var c and >= 0 ? c + 2 : 0)..] : null;
+
+    static int EnumValue(Usmap m, UsmapPropertyData pd, string name)
+    {
+        if (pd is UsmapEnumData e && m.EnumMap.TryGetValue(e.Name, out var en))
+            foreach (var kv in en.Values)
+                if (EnumName(m, pd, kv.Key) == name) return (int)kv.Key;
+        throw new Exception($"'{name}' is not a value of {(pd as UsmapEnumData)?.Name ?? "this field"}");
+    }
 }

@@ -56,7 +56,7 @@ static class Ss6Builder
         throw new Exception($"cannot set vector2 on {p.GetType().Name} '{p.Name}'");
     }
 
-    static void Rename(UAsset asset, string oldPkg, string newPkg, List<(string From, string To)> renames)
+    internal static void Rename(UAsset asset, string oldPkg, string newPkg, List<(string From, string To)> renames)
     {
         // WARNING: if oldPkg or any rename target appears as a proper prefix of
         // another name map entry, string replacement rewrites the shared prefix.

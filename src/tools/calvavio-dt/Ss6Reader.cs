@@ -172,6 +172,8 @@ internal sealed class Ss6Reader
     private static JToken Num(float f) => float.IsFinite(f) ? (JToken)new JValue((double)f)
         : new JValue(f.ToString("R", CultureInfo.InvariantCulture));
 
+    internal static List<UsmapProperty> Schema(Usmap m, string name) => new Ss6Reader(m, Array.Empty<string>(), false).Props(name);
+
     private List<UsmapProperty> Props(string structName)
     {
         if (schemaCache.TryGetValue(structName, out var cached)) return cached;

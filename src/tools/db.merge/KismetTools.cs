@@ -26,7 +26,7 @@ public static partial class KismetTools
         if(op["match"] != null || fn.Length != 1) throw new InvalidDataException(
             "NativeActorRootSnapshot requires one explicit donor function");
         var f = fn[0];
-        if(f.ScriptBytecode.SelectMany(Walk).OfType<EX_StructConst>().Any(sc => StructName(asset,sc.Struct) ==
+        if(!f.ScriptBytecode.SelectMany(Walk).OfType<EX_StructConst>().Any(sc => StructName(asset,sc.Struct) ==
                "BTL_SEQUENCE_PARAMETER") &&
            !f.LoadedProperties.Any(p=>p.Name.ToString()=="FFBE_Root_UnitId"))
             throw new InvalidDataException(
@@ -122,17 +122,17 @@ public static partial class KismetTools
     {
         var b=new co(); b.asset=asset; b.unitId=unitId; b.part=part;
         b.refs=new List<FPackageIndex>();
-        b.getter=b.vl("/Script/mucha","CPP_BFL_Battle",AuraGetter);
-        var valid=b.vl("/Script/Engine","KismetSystemLibrary","IsValid");
-        var validIndex=b.vl("/Script/Engine","KismetArrayLibrary","Array_IsValidIndex");
-        var location=b.vl("/Script/Engine","Actor","K2_GetActorLocation");
-        var socketLocation=b.vl("/Script/Engine","SceneComponent","GetSocketLocation");
-        var hasSocket=b.vl("/Script/Engine","SceneComponent","DoesSocketExist");
-        var add=b.vl("/Script/Engine","KismetMathLibrary","Add_VectorVector");
-        var sub=b.vl("/Script/Engine","KismetMathLibrary","Subtract_VectorVector");
-        var mul=b.vl("/Script/Engine","KismetMathLibrary","Multiply_VectorVector");
-        b.eventClass=b.vk("/Script/mucha","CPP_BtlSequencerEvent");
-        b.unitClass=b.vk("/Script/mucha","CPP_Unit");
+        b.getter=b.MemberImport("/Script/mucha","CPP_BFL_Battle",AuraGetter);
+        var valid=b.MemberImport("/Script/Engine","KismetSystemLibrary","IsValid");
+        var validIndex=b.MemberImport("/Script/Engine","KismetArrayLibrary","Array_IsValidIndex");
+        var location=b.MemberImport("/Script/Engine","Actor","K2_GetActorLocation");
+        var socketLocation=b.MemberImport("/Script/Engine","SceneComponent","GetSocketLocation");
+        var hasSocket=b.MemberImport("/Script/Engine","SceneComponent","DoesSocketExist");
+        var add=b.MemberImport("/Script/Engine","KismetMathLibrary","Add_VectorVector");
+        var sub=b.MemberImport("/Script/Engine","KismetMathLibrary","Subtract_VectorVector");
+        var mul=b.MemberImport("/Script/Engine","KismetMathLibrary","Multiply_VectorVector");
+        b.eventClass=b.ClassImport("/Script/mucha","CPP_BtlSequencerEvent");
+        b.unitClass=b.ClassImport("/Script/mucha","CPP_Unit");
         b.parameter=StageEventParameter(b.asset,fn);
         b.props=SchemaProps(m,"BTL_SEQUENCE_PARAMETER");
         if(StructName(b.asset,template.Struct)!="BTL_SEQUENCE_PARAMETER" ||
@@ -157,7 +157,7 @@ public static partial class KismetTools
                 b.vv(b.vu(),socketLocation,b.vw())}),
                 new EX_VectorConst{Value=new FVector(0,0,1)}})});
         var code=new KismetExpression[]{
-            new EX_JumpIfNot{BooleanExpression=es(valid,new KismetExpression[]{b.vo()})},
+            new EX_JumpIfNot{BooleanExpression=es(valid,new KismetExpression[]{b.Parameter()})},
             new EX_JumpIfNot{BooleanExpression=es(valid,new KismetExpression[]{b.vp()})},
             new EX_JumpIfNot{BooleanExpression=es(validIndex,new KismetExpression[]{
                 b.vs(),new EX_IntZero()})},
@@ -165,7 +165,7 @@ public static partial class KismetTools
             new EX_JumpIfNot{BooleanExpression=es(valid,new KismetExpression[]{b.vu()})},
             new EX_JumpIfNot{BooleanExpression=b.vv(b.vu(),hasSocket,b.vw())},
             new EX_LocalVirtualFunction{VirtualFunctionName=FName.FromString(b.asset,
-                "SeqBattleEvent"),Parameters=new KismetExpression[]{b.vo(),ev}},
+                "SeqBattleEvent"),Parameters=new KismetExpression[]{b.Parameter(),ev}},
             new EX_Return{ReturnExpression=new EX_Nothing()},
             new EX_EndOfScript()};
         uint skip=checked((uint)AuraBytes(b.asset,code.Take(7)).Item2);

@@ -5,7 +5,6 @@ using Newtonsoft.Json.Linq;
 using UAssetAPI;
 using UAssetAPI.ExportTypes;
 using UAssetAPI.FieldTypes;
-using UAssetAPI.IO;
 using UAssetAPI.Kismet.Bytecode;
 using UAssetAPI.Kismet.Bytecode.Expressions;
 using UAssetAPI.PropertyTypes.Objects;
@@ -19,8 +18,9 @@ public static partial class KismetTools
 		public UAsset asset;
 		public List<FPackageIndex> refs;
 		public (FPackageIndex, string) parameter;
-		public FPackageIndex getCine, getter, eventClass, unitClass;
-		public bool targetsShot;
+		public FPackageIndex getCine, getter, eventClass, unitClass, valid, socketLocation, socketExists, capsuleRadius, capsuleHeight, actorLocation;
+		public bool targetsShot, measureCaster, destinationShot;
+		public string prefix = FramingPrefix;
 		public FunctionExport fn;
 		public bool addLocals;
 		public List<KismetExpression> code;
@@ -43,7 +43,7 @@ public static partial class KismetTools
 		public FPackageIndex LC(string p, string c, string n) => Ref("/Script/CoreUObject", n, "Object", Cls(p, c));
 		public FPackageIndex M(string n) => LC("/Script/Engine", "KismetMathLibrary", n);
 		public KismetPropertyPointer Ptr(FPackageIndex owner, params string[] path) => new(new FFieldPath { Path = path.Select(n => FName.FromString(asset, n)).ToArray(), ResolvedOwner = owner });
-		public KismetPropertyPointer P(string n) => Ptr(parameter.Item1, FramingPrefix + n);
+		public KismetPropertyPointer P(string n) => Ptr(parameter.Item1, prefix + n);
 		public KismetExpression L(string n) => new EX_LocalVariable { Variable = P(n) };
 		public EX_Context_FailSilent Ctx(KismetExpression obj, KismetExpression rhs, KismetPropertyPointer result = null) => new()
 		{
@@ -62,9 +62,10 @@ public static partial class KismetTools
 		public KismetExpression Targets() => Member(Params(), eventClass, "m_TargetUnitList");
 		public KismetExpression Unit() => targetsShot
 			? (KismetExpression)new EX_ArrayGetByRef { ArrayVariable = Targets(), ArrayIndex = L("Index") }
-			: CameraCall(getter, L("UnitId"), new EX_False());
+			: KismetTools.Call(getter, L("UnitId"), new EX_False());
+		public KismetExpression Caster() => KismetTools.Call(getter, L("UnitId"), new EX_False());
 		public KismetExpression Player() => Member(Unit(), unitClass, "m_pSsPlayerComponent");
-		public KismetExpression Call(string name, params KismetExpression[] args) => CameraCall(M(name), args);
+		public KismetExpression Call(string name, params KismetExpression[] args) => KismetTools.Call(M(name), args);
 		public KismetExpression Add(KismetExpression a, KismetExpression b) => Call("Add_DoubleDouble", a, b);
 		public KismetExpression Sub(KismetExpression a, KismetExpression b) => Call("Subtract_DoubleDouble", a, b);
 		public KismetExpression Mul(KismetExpression a, KismetExpression b) => Call("Multiply_DoubleDouble", a, b);
@@ -73,12 +74,12 @@ public static partial class KismetTools
 		public KismetExpression Assign(string n, KismetExpression rhs) => new EX_Let { Value = P(n), Variable = L(n), Expression = rhs };
 		public void Local(string n, UAssetAPI.FieldTypes.FProperty property, string type, int size)
 		{
-			property.Name = FName.FromString(asset, FramingPrefix + n);
+			property.Name = FName.FromString(asset, prefix + n);
 			property.SerializedType = FName.FromString(asset, type);
 			property.ArrayDim = EArrayDim.TArray;
 			property.ElementSize = size;
 			property.RepNotifyFunc = FName.FromString(asset, "None");
-			var existing = fn.LoadedProperties.SingleOrDefault(p => p.Name.ToString() == FramingPrefix + n);
+			var existing = fn.LoadedProperties.SingleOrDefault(p => p.Name.ToString() == prefix + n);
 			if (existing == null && addLocals) { fn.LoadedProperties = fn.LoadedProperties.Append(property).ToArray(); return; }
 			if (existing != null && existing.GetType() == property.GetType() && existing.SerializedType.ToString() == type && existing.ElementSize == size && existing.ArrayDim == EArrayDim.TArray && existing.PropertyFlags == 0 && !(existing is FStructProperty existingStruct && existingStruct.Struct.Index != ((FStructProperty)property).Struct.Index)) return;
 			throw new InvalidDataException("Malformed NativeParticipantCamera framing local " + n);
@@ -89,18 +90,49 @@ public static partial class KismetTools
 			destinations.Add(jump);
 			code.Add(jump);
 		}
-		public void Guard(KismetExpression expression) => When(Call("Greater_DoubleDouble", expression, DoubleConst(0.0001)), exits);
+		public void Guard(KismetExpression expression) => When(Call("Greater_DoubleDouble", expression, ew(0.0001)), exits);
 		public uint Len() => checked((uint)AuraBytes(asset, code).Item2);
 		public int Idx(string name) => props.FindIndex(p => p.Name == name) is int i && i >= 0 ? i : throw new InvalidDataException("Missing framing schema " + name);
 		public EX_StructConst Constant(string type, string prefix)
 		{
-			EX_StructConst c = new EX_StructConst { Struct = template.Struct, StructSize = template.StructSize, Value = template.Value.Select((e, i) => i == Idx("Camera_SetViewLocation_Location") ? (KismetExpression)new EX_VectorConst { Value = new FVector(0, 0, 0) } : i == Idx("Camera_SetZoomInOut_Value") ? new EX_FloatConst { Value = 0 } : ZeroStageConstant(asset, e)).ToArray() };
+			EX_StructConst c = new EX_StructConst { Struct = template.Struct, StructSize = template.StructSize, Value = template.Value.Select((e, i) => i == Idx("Camera_SetViewLocation_Location") || i == Idx("Camera_SetLookAtTarget_AddLocation") ? (KismetExpression)new EX_VectorConst { Value = new FVector(0, 0, 0) } : i == Idx("Camera_SetZoomInOut_Value") ? new EX_FloatConst { Value = 0 } : ZeroStageConstant(asset, e)).ToArray() };
 			SetPath(asset, m, c, "EventType", type);
 			SetPath(asset, m, c, prefix + "_Frame", set.Value<int>("NativeParticipantCamera_Frame"));
 			SetPath(asset, m, c, prefix + "_EasingType", "EaseInOut");
 			SetPath(asset, m, c, prefix + "_EasingBlendExp", 2.0);
 			SetPath(asset, m, c, prefix + "_EasingSteps", 1);
 			return c;
+		}
+		public void Participants()
+		{
+			KismetExpression Unit() => measureCaster || !targetsShot ? Caster() : new EX_ArrayGetByRef { ArrayVariable = Targets(), ArrayIndex = L("Index") };
+			KismetExpression Capsule() => Member(Unit(), unitClass, "m_pRootCapsuleComponent");
+			var skip = new List<EX_JumpIfNot>();
+			When(KismetTools.Call(valid, Unit()), skip);
+			When(KismetTools.Call(valid, Capsule()), skip);
+			code.Add(Assign("Origin", Fn(Unit(), actorLocation)));
+			if (destinationShot)
+			{
+				KismetExpression Part() => Member(new EX_ArrayGetByRef { ArrayVariable = Targets(), ArrayIndex = new EX_IntZero() }, unitClass, "m_pSsPlayerComponent");
+				When(KismetTools.Call(valid, Part()), skip);
+				When(Fn(Part(), socketExists, L("DestinationPart")), skip);
+				KismetExpression S() => Fn(Part(), socketLocation, L("DestinationPart"));
+				code.Add(Assign("Origin", Call("Add_VectorVector", Call("Add_VectorVector", S(), L("DestinationOffset")),
+					Call("Multiply_VectorVector", Call("Subtract_VectorVector", L("Origin"), S()), new EX_VectorConst { Value = new FVector(0, 0, 1) }))));
+			}
+			code.Add(Assign("Radius", Call("Conv_FloatToDouble", Fn(Capsule(), capsuleRadius))));
+			code.Add(Assign("Height", Call("Conv_FloatToDouble", Fn(Capsule(), capsuleHeight))));
+			code.Add(Assign("Feet", Call("Subtract_VectorVector", L("Origin"), Call("MakeVector", ew(0), ew(0), L("Height")))));
+			code.Add(Assign("Head", Call("Add_VectorVector", L("Origin"), Call("MakeVector", ew(0), ew(0), L("Height")))));
+			foreach (var (n, axis) in new[] { ("R", "Right"), ("U", "Up"), ("F", "Forward") })
+			{
+				code.Add(Assign(n, Dot(L("Feet"), L(axis))));
+				KismetExpression Pad() => Mul(L("Radius"), Call("VSizeXY", L(axis)));
+				code.Add(Assign("Min" + n, Call("FMin", L("Min" + n), Sub(Call("FMin", L(n), Dot(L("Head"), L(axis))), Pad()))));
+				code.Add(Assign("Max" + n, Call("FMax", L("Max" + n), Add(Call("FMax", L(n), Dot(L("Head"), L(axis))), Pad()))));
+			}
+			code.Add(Assign("Count", Call("Add_IntInt", L("Count"), new EX_IntConst { Value = 1 })));
+			foreach (var j in skip) j.CodeOffset = Len();
 		}
 	}
 }

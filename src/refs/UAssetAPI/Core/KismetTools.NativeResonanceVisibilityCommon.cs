@@ -4,13 +4,12 @@ using System.Linq;
 using UAssetAPI;
 using UAssetAPI.ExportTypes;
 using UAssetAPI.FieldTypes;
-using UAssetAPI.IO;
 using UAssetAPI.Kismet.Bytecode;
 using UAssetAPI.Kismet.Bytecode.Expressions;
 using UAssetAPI.UnrealTypes;
 public static partial class KismetTools
 {
-	private sealed class NativeResonanceVisibility
+	private sealed partial class NativeResonanceVisibility
 	{
 		public UAsset asset;
 		public List<FPackageIndex> refs;
@@ -48,12 +47,12 @@ public static partial class KismetTools
 		public KismetExpression Fn(KismetExpression obj, FPackageIndex f, params KismetExpression[] args) => Ctx(obj, new EX_FinalFunction { StackNode = f, Parameters = args }, Ptr(f, "ReturnValue"));
 		public KismetExpression Member(KismetExpression obj, FPackageIndex cls, string n) => Ctx(obj, new EX_InstanceVariable { Variable = Ptr(cls, n) }, Ptr(cls, n));
 		public KismetExpression Arg() => new EX_LocalVariable { Variable = Ptr(parameter.Item1, parameter.Item2) };
-		public KismetExpression Target() => ResonanceCall(getter, L("UnitId"), new EX_False());
+		public KismetExpression Target() => Call(getter, L("UnitId"), new EX_False());
 		public KismetExpression UnitTargets() => Member(Arg(), eventClass, "m_TargetUnitList");
-		public KismetExpression LastActor() => new EX_ArrayGetByRef { ArrayVariable = L("Actors"), ArrayIndex = ResonanceCall(Arr("Array_LastIndex"), L("Actors")) };
+		public KismetExpression LastActor() => new EX_ArrayGetByRef { ArrayVariable = L("Actors"), ArrayIndex = Call(Arr("Array_LastIndex"), L("Actors")) };
 		public KismetExpression Component() => Member(LastActor(), battleClass, "m_SsNiagaraDatas");
 		public KismetExpression Niagara() => new EX_StructMemberContext { StructExpression = new EX_ArrayGetByRef { ArrayVariable = Component(), ArrayIndex = L("Index") }, StructMemberExpression = Ptr(entryStruct, "NiagaraComponent") };
-		public KismetExpression LastComponent() => new EX_ArrayGetByRef { ArrayVariable = L("Components"), ArrayIndex = ResonanceCall(Arr("Array_LastIndex"), L("Components")) };
+		public KismetExpression LastComponent() => new EX_ArrayGetByRef { ArrayVariable = L("Components"), ArrayIndex = Call(Arr("Array_LastIndex"), L("Components")) };
 		public KismetExpression Tags(KismetExpression obj) => Member(obj, actorClass, "Tags");
 		public KismetExpression ComponentTags(KismetExpression obj) => Member(obj, componentClass, "ComponentTags");
 		public KismetExpression Name(string purpose) => new EX_NameConst { Value = FName.FromString(asset, "FFBE_Resonance" + purpose + "_" + unitId.ToString()) };
