@@ -33,7 +33,7 @@ namespace UAssetAPI
             var names = Asset.GetNameMapIndexList();
             if (index < 0 || index >= names.Count || number < 0)
                 throw new InvalidDataException($"name ({index}, {number}) outside the name map of {names.Count} at {BaseStream.Position - 8}");
-            return new FName(Asset, names[index].Value, number);
+            return new FName(Asset, names[index], number);
         }
 
         public FPackageIndex ReadPackageIndex() => new(ReadInt32());

@@ -69,7 +69,8 @@ namespace UAssetAPI
         public void SetNameReference(int index, FString value)
         {
             if (nameIndex.TryGetValue(nameMap[index].Value, out var i) && i == index) nameIndex.Remove(nameMap[index].Value);
-            nameMap[index] = value;
+            nameMap[index].Value = value.Value;         // in place: the FNames that share the entry follow it
+            nameMap[index].Encoding = value.Encoding;
             nameIndex.TryAdd(value.Value, index);
         }
 

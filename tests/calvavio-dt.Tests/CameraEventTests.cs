@@ -11,7 +11,7 @@ using Xunit;
 
 namespace CalvavioDt.Tests;
 
-public class CameraEventTests
+public class CameraEventTests : IDisposable
 {
     const string Stage = """{"EventType": "NativeStageCamera", "NativeStageCamera_UnitId": 3, "NativeStageCamera_AddLocation": {"x": 12.5, "y": -4.5, "z": 60.0}""";
     const string Participant = """{"EventType": "NativeParticipantCamera", "NativeParticipantCamera_UnitId": 6, "NativeParticipantCamera_Frame": 60, """;
@@ -22,6 +22,7 @@ public class CameraEventTests
     readonly string usmap, bp;
 
     public CameraEventTests() => (usmap, bp) = BlueprintFixture.Write(dir);
+    public void Dispose() => Directory.Delete(dir, true);
 
     static (int Code, string Out, string Err) Run(params string[] args)
     {

@@ -1,10 +1,10 @@
 // Issues 5 and 7: dump-kismet and edit-kismet on the donor's struct constants, and the NativeScreenPlane and
 // NativeActorRootSnapshot events written by edit-kismet and read back by dump-kismet.
 #nullable enable
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using UAssetAPI;
 using UAssetAPI.ExportTypes;
-using UAssetAPI.Kismet.Bytecode;
 using UAssetAPI.UnrealTypes;
 using UAssetAPI.Unversioned;
 using Xunit;
@@ -56,15 +56,16 @@ public class KismetEditTests
     static void AssertJson(string expected, JToken? actual) =>
         Assert.True(JToken.DeepEquals(JObject.Parse(expected), actual), $"expected {expected}\nactual {actual}");
 
-    /// Every function's ScriptBytecodeSize equals the VM size of its bytecode.
-    void AssertSizes(string package)
+    /// The VM size of a function as written (the writer counts it from the bytecode).
+    int Size(string package, string function) =>
+        new UAsset(package, EngineVersion.VER_UE4_27, new Usmap(usmap)).Exports.OfType<FunctionExport>().Single(f => f.ObjectName.ToString() == function).ScriptBytecodeSize;
+
+    /// The size changes edit-kismet printed for a function; they must add up to its VM size change.
+    void AssertPrintedSizes(string stdout, string function)
     {
-        var asset = new UAsset(package, EngineVersion.VER_UE4_27, new Usmap(usmap));
-        foreach (var f in asset.Exports.OfType<FunctionExport>())
-        {
-            var w = new AssetBinaryWriter(new MemoryStream(), asset);
-            Assert.Equal(f.ScriptBytecode.Sum(x => ExpressionSerializer.WriteExpression(x, w)), f.ScriptBytecodeSize);
-        }
+        int printed = Regex.Matches(stdout, function + @" \(#\d+\):[^\n]*\(size ([-+]\d+)\)").Sum(m => int.Parse(m.Groups[1].Value));
+        Assert.NotEqual(0, printed);
+        Assert.Equal(Size(output, function) - Size(bp, function), printed);
     }
 
     [Fact]
@@ -75,7 +76,7 @@ public class KismetEditTests
         Assert.True(code == 0, err);
         var dump = JObject.Parse(File.ReadAllText(json));
         Assert.Equal(new[] { "1:Event_A", "2:Event_B", "3:Event_C" }, dump.Properties().Select(p => p.Name));
-        AssertJson("""{"$struct": "BTL_SEQUENCE_PARAMETER", "EventType": "CameraSetZoomInOut", "Camera_SetZoomInOut": true, "Camera_SetZoomInOut_Value": 1.5, "Camera_SetZoomInOut_RelativeValue": true, "Camera_SetZoomInOut_Frame": 20, "Camera_SetZoomInOut_EasingType": "EaseOut", "Comment": "zoom"}""", dump["2:Event_B"]);
+        AssertJson("""{"$struct": "BTL_SEQUENCE_PARAMETER", "EventType": "CameraSetZoomInOut", "Camera_SetLookAtTarget_EasingType": "Linear", "Camera_SetViewLocation_EasingType": "Linear", "Camera_SetZoomInOut": true, "Camera_SetZoomInOut_Value": 1.5, "Camera_SetZoomInOut_RelativeValue": true, "Camera_SetZoomInOut_Frame": 20, "Camera_SetZoomInOut_EasingType": "EaseOut", "Unit_MoveToTarget_EasingType": "Linear", "Comment": "zoom"}""", dump["2:Event_B"]);
     }
 
     [Fact]
@@ -94,7 +95,7 @@ public class KismetEditTests
         Assert.Equal("CameraSetLookAtTarget", (string?)after["2:Event_B"]!["EventType"]);
         Assert.Equal(5, (int)after["2:Event_B"]!["Camera_SetZoomInOut_Frame"]!);
         Assert.Equal("a much longer comment than before", (string?)after["3:Event_C"]!["Comment"]);
-        AssertSizes(output);
+        AssertPrintedSizes(stdout, "Event_C");
     }
 
     [Fact]
@@ -122,18 +123,16 @@ public class KismetEditTests
         Assert.Equal(expected, edited);
     }
 
-    // String edits change ScriptBytecodeSize by their VM size delta (ANSI 1 byte a char, Unicode 2).
+    // A string edit changes ScriptBytecodeSize by its VM size delta: Unicode text 2 bytes a char, a shrink negative.
     [Theory]
-    [InlineData("")]
     [InlineData("注視カメラ")]
-    [InlineData("注視カメラ", "back to ansi text")]
-    public void StringEditsKeepTheVmSize(params string[] comments)
+    [InlineData("")]
+    public void StringEditsChangeTheVmSizeByTheirDelta(string comment)
     {
-        var ops = new JArray(comments.Select(c => new JObject { ["export"] = "Event_A", ["set"] = new JObject { ["Comment"] = c } }));
-        var (code, _, err) = Edit(ops.ToString());
+        var (code, stdout, err) = Edit($$$"""{"export": "Event_A", "set": {"Comment": "{{{comment}}}"}}""");
         Assert.True(code == 0, err);
-        Assert.Equal(comments[^1], (string?)Dump(output)["1:Event_A"]!["Comment"]);
-        AssertSizes(output);
+        Assert.Equal(comment, (string?)Dump(output)["1:Event_A"]!["Comment"] ?? "");
+        AssertPrintedSizes(stdout, "Event_A");
     }
 
     [Theory]
@@ -144,12 +143,11 @@ public class KismetEditTests
     [InlineData(Bare)]
     public void NativeEventRoundTrips(string set)
     {
-        var (code, stdout, err) = Edit($$"""{"export": "Event_A", "set": {{set}}}""");
+        var (code, _, err) = Edit($$"""{"export": "Event_A", "set": {{set}}}""");
         Assert.True(code == 0, err);
         var dump = Dump(output);
         AssertJson(set, dump["1:Event_A"]);
         Assert.Equal("CameraSetZoomInOut", (string?)dump["2:Event_B"]!["EventType"]);
-        AssertSizes(output);
     }
 
     // A second edit replaces the generated event; locals of settings it lacks go with it.

@@ -20,7 +20,7 @@ public static class Ss6Fixtures
     public const string Ss6Package = "/Game/Effect/Ss6Donor", TexturePackage = "/Game/Test/T_Donor",
         FreeTalkPackage = "/Game/Sequencer/Event/FreeTalk/SEQ_CcommonFreeTalk", CueSheetPackage = "/Game/Sound/CueSheet_Test";
     /// The donor texture: 2x2 PF_B8G8R8A8; its extras are head (HeadSize bytes), payload, tail (w, h, depth, 28-byte terminator).
-    public const int HeadSize = 88;
+    const int HeadSize = 88;
 
     static U.Ty E(string name) => U.Enum(U.Byte, name);
     static U.Ty Arr(string structName) => U.Array(U.Struct(structName));
@@ -90,7 +90,7 @@ public static class Ss6Fixtures
     static FPackageIndex Class(UAsset a, string package, string cls) =>
         Import(a, "/Script/CoreUObject", "Class", Import(a, "/Script/CoreUObject", "Package", new FPackageIndex(), package), cls);
 
-    static NormalExport Main(UAsset a, FPackageIndex cls, string name)
+    static NormalExport Asset(UAsset a, FPackageIndex cls, string name)
     {
         var e = new NormalExport { Asset = a, ClassIndex = cls, ObjectName = FName.FromString(a, name), ObjectFlags = 3, bIsAsset = true };
         a.Exports.Add(e);
@@ -104,14 +104,16 @@ public static class Ss6Fixtures
     static PropertyData I(string p, int v) => new IntPropertyData(D(p)) { Value = v };
     static PropertyData F(string p, float v) => new FloatPropertyData(D(p)) { Value = v };
     static PropertyData B(string p, bool v) => new BoolPropertyData(D(p)) { Value = v };
-    static PropertyData En(string p, string v) => new EnumPropertyData(D(p)) { Value = D(v) };
+    static PropertyData En(string p, string type, string v) => new EnumPropertyData(D(p)) { EnumType = D(type), Value = D(v) };
     static PropertyData V2(string p, float x, float y) =>
         new StructPropertyData(D(p), D("Vector2f")) { Value = { new Vector2fPropertyData(D(p)) { Value = new(x, y) } } };
     static StructPropertyData S(string p, string type, params PropertyData[] v) => new(D(p), D(type)) { Value = v.ToList() };
     static PropertyData L(string p, params PropertyData[] v) => new ArrayPropertyData(D(p)) { Value = v };
 
-    static PropertyData Key(string ip, string type, int intTemp, bool boolTemp) => S("0", "SsKeyframe", I("Time", 0), En("IpType", ip),
-        S("Curve", "SsCurve"), S("Value", "SsValue", En("Type", type), I("Int_temp", intTemp), F("Float_temp", 0), B("Bool_temp", boolTemp)));
+    static PropertyData Key(string ip, string type, int intTemp, bool boolTemp) => S("0", "SsKeyframe", I("Time", 0), En("IpType", "SsInterpolationType", ip),
+        S("Curve", "SsCurve", F("StartTime", 0), F("StartValue", 0), F("EndTime", 0), F("EndValue", 0), F("StartKeyTime", 0), F("EndKeyTime", 0),
+            B("SyncStartEnd", false)),
+        S("Value", "SsValue", En("Type", "SsValueType", type), I("Int_temp", intTemp), F("Float_temp", 0), B("Bool_temp", boolTemp)));
 
     /// Writes the Ss6Project donor dir/Ss6Donor.uasset: one cellmap with cell c0, one pack with part root and one
     /// animation keying Cell (a hash key) and Posx (a float key, 1.5); returns its path.
@@ -119,27 +121,28 @@ public static class Ss6Fixtures
     {
         var a = A = NewAsset(usmap, Ss6Package);
         var texture = Import(a, "/Script/Engine", "Texture2D", Import(a, "/Script/CoreUObject", "Package", new FPackageIndex(), "/Game/Effect/fx_donor"), "fx_donor");
-        var e = Main(a, Class(a, "/Script/SpriteStudio6", "Ss6Project"), "Ss6Donor");
+        var e = Asset(a, Class(a, "/Script/SpriteStudio6", "Ss6Project"), "Ss6Donor");
         e.Data = new List<PropertyData>
         {
-            S("Settings", "SsProjectSetting", En("WrapMode", "Clamp"), En("FilterMode", "Linear")),
+            S("Settings", "SsProjectSetting", En("WrapMode", "SsTexWrapMode", "Clamp"), En("FilterMode", "SsTexFilterMode", "Linear")),
             L("CellmapNames", N("0", "donor.ssce")),
             L("AnimepackNames", N("0", "donor.ssae")),
             L("CellmapList", S("0", "SsCellMap", N("CellMapName", "donor"), new StrPropertyData(D("ImagePath")) { Value = new("donor.png") },
                 new ObjectPropertyData(D("Texture")) { Value = texture }, V2("PixelSize", 64, 64), B("OverrideTexSettings", true),
-                En("WrapMode", "Clamp"), En("FilterMode", "Linear"),
+                En("WrapMode", "SsTexWrapMode", "Clamp"), En("FilterMode", "SsTexFilterMode", "Linear"),
                 L("Cells", S("0", "SsCell", N("CellName", "c0"), V2("Pos", 0, 0), V2("Size", 16, 16), V2("Pivot", 0, 0),
                     B("Rotated", false), B("IsMesh", false), L("MeshPointList"), L("MeshTriList"))))),
             L("AnimeList", S("0", "SsAnimePack", N("AnimePackName", "donor"), L("CellmapNames", N("0", "donor.ssce")),
                 S("Model", "SsModel", L("PartList", S("0", "SsPart", N("PartName", "root"), I("ArrayIndex", 0), I("ParentIndex", -1),
-                    En("Type", "Null"), En("AlphaBlendType", "Mix"), En("InheritType", "Self"))), L("MeshList")),
+                    En("Type", "SsPartType", "Null"), En("AlphaBlendType", "SsBlendType", "Mix"), En("InheritType", "SsInheritType", "Self"),
+                    new NamePropertyData(D("RefAnimePack")), new NamePropertyData(D("RefAnime")))), L("MeshList")),
                 L("AnimeList", S("0", "SsAnimation", N("AnimationName", "anim"), B("IsSetup", false),
                     S("Settings", "SsAnimationSettings", I("Fps", 60), I("FrameCount", 10), I("StartFrame", 0), I("EndFrame", 9),
-                        En("SortMode", "Priority"), V2("CanvasSize", 64, 64), V2("Pivot", 0, 0)),
+                        En("SortMode", "SsPartsSortMode", "Priority"), V2("CanvasSize", 64, 64), V2("Pivot", 0, 0)),
                     L("Labels"),
                     L("PartAnimes", S("0", "SsPartAnime", N("PartName", "root"), L("Attributes",
-                        S("0", "SsAttribute", En("Tag", "Cell"), L("Key", Key("None", "HashType", 0, false))),
-                        S("1", "SsAttribute", En("Tag", "Posx"), L("Key", Key("Linear", "FloatType", 1, true)))))))))),
+                        S("0", "SsAttribute", En("Tag", "SsAttributeKind", "Cell"), L("Key", Key("None", "HashType", 0, false))),
+                        S("1", "SsAttribute", En("Tag", "SsAttributeKind", "Posx"), L("Key", Key("Linear", "FloatType", 1, true)))))))))),
         };
         // The key payloads in key order: the Cell hash {mapId: 0, name: "c0"}, then the float 1.5.
         var tail = new BinaryWriter(new MemoryStream());
@@ -160,11 +163,12 @@ public static class Ss6Fixtures
     public static string Texture(string dir, string usmap)
     {
         var a = A = NewAsset(usmap, TexturePackage);
-        var e = Main(a, Class(a, "/Script/Engine", "Texture2D"), "T_Donor");
+        var e = Asset(a, Class(a, "/Script/Engine", "Texture2D"), "T_Donor");
         e.Data = new List<PropertyData>
         {
             new StructPropertyData(D("ImportedSize"), D("IntPoint")) { Value = { new IntPointPropertyData(D("ImportedSize")) { Value = [2, 2] } } },
-            En("AddressX", "TA_Clamp"), En("AddressY", "TA_Clamp"), En("CompressionSettings", "TC_Default"),
+            En("AddressX", "TextureAddress", "TA_Clamp"), En("AddressY", "TextureAddress", "TA_Clamp"),
+            En("CompressionSettings", "TextureCompressionSettings", "TC_Default"),
         };
         const string format = "PF_B8G8R8A8";
         var head = new byte[HeadSize];
@@ -220,7 +224,7 @@ public static class Ss6Fixtures
     public static (string Path, byte[] Payload) CueSheet(string dir, string usmap, int sizeSkew = 0)
     {
         var a = A = NewAsset(usmap, CueSheetPackage);
-        var e = Main(a, Class(a, "/Script/CriWareRuntime", "SoundAtomCueSheet"), "CueSheet_Test");
+        var e = Asset(a, Class(a, "/Script/CriWareRuntime", "SoundAtomCueSheet"), "CueSheet_Test");
         var payload = new byte[32];
         Encoding.ASCII.GetBytes("@UTF").CopyTo(payload, 0);
         BinaryPrimitives.WriteUInt32BigEndian(payload.AsSpan(4), (uint)payload.Length - 8);

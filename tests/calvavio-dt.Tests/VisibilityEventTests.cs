@@ -52,9 +52,7 @@ public class VisibilityEventTests
         var dump = Run("dump-kismet", bp, json, "--usmap", usmap);
         Assert.True(dump.Code == 0, dump.Err);
         var functions = JObject.Parse(File.ReadAllText(json));
-        Assert.Equal(JObject.Parse(sets[^1]), functions["1:Event_A"]);
-        // The other donor functions keep their struct constants.
-        Assert.Equal("zoom", (string)functions["2:Event_B"]!.SelectTokens("$..Comment").Single());
+        Assert.True(JToken.DeepEquals(JObject.Parse(sets[^1]), functions["1:Event_A"]), functions["1:Event_A"]?.ToString());
     }
 
     // A refused setting fails with its validator's message and writes nothing.

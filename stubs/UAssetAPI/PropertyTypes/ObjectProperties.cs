@@ -194,7 +194,7 @@ namespace UAssetAPI.PropertyTypes.Objects
             && e.Values.TryGetValue(value, out var n) && n != null ? n : value.ToString(CultureInfo.InvariantCulture);
 
         /// The integer of the current Value.
-        public long ToInteger(Usmap mappings)
+        internal long ToInteger(Usmap mappings)
         {
             if (Value == null) return 0;
             string s = Value.ToString();

@@ -31,8 +31,6 @@ namespace UAssetAPI.PropertyTypes.Objects
 
         /// True when the unversioned writer may zero-mask the value (FORMAT.md §5 zero rule).
         internal virtual bool IsZero(Usmap mappings) => false;
-
-        public override string ToString() => $"{GetType().Name} {Name}";
     }
 
     public abstract class PropertyData<T> : PropertyData
@@ -40,6 +38,5 @@ namespace UAssetAPI.PropertyTypes.Objects
         public T Value;
         public PropertyData() { }
         public PropertyData(FName name) : base(name) { }
-        public override string ToString() => $"{GetType().Name} {Name} = {Value}";
     }
 }

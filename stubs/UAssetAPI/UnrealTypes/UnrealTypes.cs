@@ -46,13 +46,16 @@ namespace UAssetAPI.UnrealTypes
             Asset = asset; Value = new FString(value); Number = number; IsDummy = dummy;
         }
 
+        /// A name that shares the name map's entry, so renaming the entry renames it too.
+        public FName(UAsset asset, FString entry, int number) { Asset = asset; Value = entry; Number = number; }
+
         /// Splits "Name_N" into ("Name", N+1) as the engine does and adds the name to the map.
         public static FName FromString(UAsset asset, string text)
         {
             if (text == null) return null;
             var (value, number) = Split(text);
-            asset?.AddNameReference(new FString(value));
-            return new FName(asset, value, number);
+            return asset == null ? new FName(null, value, number)
+                : new FName(asset, asset.GetNameReference(asset.AddNameReference(new FString(value))), number);
         }
 
         /// A name written by its string, without an entry of its own in the name map.

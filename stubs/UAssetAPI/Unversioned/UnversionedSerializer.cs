@@ -75,7 +75,7 @@ namespace UAssetAPI.Unversioned
         };
 
         /// True for structs stored as native bytes rather than as a nested block.
-        public static bool IsNative(string structType) => structType != null && Natives.ContainsKey(structType);
+        internal static bool IsNative(string structType) => structType != null && Natives.ContainsKey(structType);
 
         static bool Unsupported(string structType) =>
             structType is "SoftObjectPath" or "SoftClassPath" or "FloatRange" or "SmartName"
