@@ -9,6 +9,8 @@ using UAssetAPI.UnrealTypes;
 using UAssetAPI.Unversioned;
 using Xunit;
 
+using static CalvavioDt.Tests.Cli;
+
 namespace CalvavioDt.Tests;
 
 public class AssetJobTests : IDisposable
@@ -20,14 +22,6 @@ public class AssetJobTests : IDisposable
 
     public void Dispose() => Directory.Delete(dir, true);
 
-    static (int Code, string Out, string Err) Run(params string[] args)
-    {
-        TextWriter o = Console.Out, e = Console.Error;
-        var so = new StringWriter(); var se = new StringWriter();
-        Console.SetOut(so); Console.SetError(se);
-        try { return (Program.Main(args), so.ToString(), se.ToString()); }
-        finally { Console.SetOut(o); Console.SetError(e); }
-    }
 
     UAsset Open(string path) => new(path, EngineVersion.VER_UE4_27, new Usmap(usmap));
 

@@ -33,7 +33,8 @@ public static class BlueprintFixture
         Timing("Camera_SetZoomInOut");
         f.AddRange(new[] { ("Unit_MoveToTarget_AddLocation", Vector), ("Unit_MoveToTarget_Frame", U.Int), ("Unit_MoveToTarget_PartName", U.Name),
             ("Unit_MoveToTarget_EasingType", Easing), ("Unit_MoveToTarget_EasingBlendExp", U.Float), ("Unit_MoveToTarget_EasingSteps", U.Int),
-            ("Unit_MoveToTarget_IsDisableOffset", U.Bool), ("Unit_MoveToTarget_IsVisionUnit", U.Bool), ("Comment", U.Str) });
+            ("Unit_MoveToTarget_IsDisableOffset", U.Bool), ("Unit_MoveToTarget_IsVisionUnit", U.Bool), ("Comment", U.Str),
+            ("Points", U.Array(U.Struct("BTL_POINT"))) });
         return f.ToArray();
     }
 
@@ -43,7 +44,7 @@ public static class BlueprintFixture
         ("Event_A", new() { ["EventType"] = "CameraSetLookAtTarget", ["Camera_SetLookAtTarget_Id"] = 7,
             ["Camera_SetLookAtTarget_AddLocation"] = new FVector(10, 20, 30), ["Camera_SetLookAtTarget_Frame"] = 30,
             ["Camera_SetLookAtTarget_EasingType"] = "EaseInOut", ["Camera_SetLookAtTarget_EasingBlendExp"] = 2f,
-            ["Camera_SetLookAtTarget_EasingSteps"] = 1, ["Comment"] = "look" }),
+            ["Camera_SetLookAtTarget_EasingSteps"] = 1, ["Comment"] = "look", ["Points"] = new[] { (1, 2), (3, 4) } }),
         ("Event_B", new() { ["EventType"] = "CameraSetZoomInOut", ["Camera_SetZoomInOut"] = true, ["Camera_SetZoomInOut_Value"] = 1.5f,
             ["Camera_SetZoomInOut_RelativeValue"] = true, ["Camera_SetZoomInOut_Frame"] = 20, ["Camera_SetZoomInOut_EasingType"] = "EaseOut",
             ["Comment"] = "zoom" }),
@@ -58,7 +59,8 @@ public static class BlueprintFixture
     {
         Directory.CreateDirectory(dir);
         string usmap = Path.Combine(dir, "fixture.usmap"), bp = Path.Combine(dir, "BP_Donor.uasset");
-        new U().Enum(EventEnum.Name!, EventTypes).Enum(Easing.Name!, Easings).Struct("BTL_SEQUENCE_PARAMETER", null, Fields).Save(usmap);
+        new U().Enum(EventEnum.Name!, EventTypes).Enum(Easing.Name!, Easings).Struct("BTL_SEQUENCE_PARAMETER", null, Fields)
+            .Struct("BTL_POINT", null, ("X", U.Int), ("Y", U.Int)).Save(usmap);
         var a = new UAsset(new Usmap(usmap), EngineVersion.VER_UE4_27) { FolderName = new FString(Package) };
         FPackageIndex Import(string cls, FPackageIndex outer, string name)
         {
@@ -70,6 +72,7 @@ public static class BlueprintFixture
         var function = Import("Class", core, "Function");
         var parameters = Import("ScriptStruct", mucha, "BTL_SEQUENCE_PARAMETER");
         var eventClass = Import("Class", mucha, "CPP_BtlSequencerEvent");
+        var point = Import("ScriptStruct", mucha, "BTL_POINT");
         foreach (var (name, values) in Functions)
         {
             var self = FPackageIndex.FromExport(a.Exports.Count);
@@ -80,7 +83,7 @@ public static class BlueprintFixture
                 {
                     new EX_LocalVariable { Variable = new KismetPropertyPointer(new FFieldPath(new[] { FName.FromString(a, Parameter) }, self)) },
                     new EX_StructConst { Struct = parameters, StructSize = StructSize(),
-                        Value = Fields.Select(f => Constant(a, f.Type, values.GetValueOrDefault(f.Name))).ToArray() },
+                        Value = Fields.Select(f => Constant(a, f.Type, values.GetValueOrDefault(f.Name), point)).ToArray() },
                 },
             };
             var code = new KismetExpression[] { call, new EX_Return { ReturnExpression = new EX_Nothing() }, new EX_EndOfScript() };
@@ -102,8 +105,11 @@ public static class BlueprintFixture
         return (usmap, bp);
     }
 
-    static KismetExpression Constant(UAsset a, U.Ty t, object? v) => t.Code switch
+    static KismetExpression Constant(UAsset a, U.Ty t, object? v, FPackageIndex point) => t.Code switch
     {
+        8 => new EX_ArrayConst { InnerProperty = new KismetPropertyPointer(new FFieldPath(new[] { FName.FromString(a, "Points") }, point)),
+            Elements = ((v as (int X, int Y)[]) ?? []).Select(p => (KismetExpression)new EX_StructConst { Struct = point, StructSize = 8,
+                Value = new KismetExpression[] { new EX_IntConst { Value = p.X }, new EX_IntConst { Value = p.Y } } }).ToArray() },
         26 => new EX_ByteConst { Value = (byte)Math.Max(0, Array.IndexOf(t.Name == EventEnum.Name ? EventTypes : Easings, v)) },
         2 => new EX_IntConst { Value = (int)(v ?? 0) },
         3 => new EX_FloatConst { Value = (float)(v ?? 0f) },
@@ -113,13 +119,13 @@ public static class BlueprintFixture
         _ => new EX_StringConst { Value = (string?)v ?? "" },
     };
 
-    // The struct's native size: Byte/Bool 1, Int/Float 4, Name 8 (align 4), Vector 24 and Str 16 (align 8).
+    // The struct's native size: Byte/Bool 1, Int/Float 4, Name 8 (align 4), Vector 24, Str and Array 16 (align 8).
     static int StructSize()
     {
         int size = 0;
         foreach (var (_, t) in Fields)
         {
-            var (s, align) = t.Code switch { 2 or 3 => (4, 4), 5 => (8, 4), 9 => (24, 8), 10 => (16, 8), _ => (1, 1) };
+            var (s, align) = t.Code switch { 2 or 3 => (4, 4), 5 => (8, 4), 9 => (24, 8), 8 or 10 => (16, 8), _ => (1, 1) };
             size = (size + align - 1) / align * align + s;
         }
         return (size + 7) / 8 * 8;

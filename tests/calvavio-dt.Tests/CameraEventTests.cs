@@ -9,6 +9,8 @@ using UAssetAPI.UnrealTypes;
 using UAssetAPI.Unversioned;
 using Xunit;
 
+using static CalvavioDt.Tests.Cli;
+
 namespace CalvavioDt.Tests;
 
 public class CameraEventTests : IDisposable
@@ -24,14 +26,6 @@ public class CameraEventTests : IDisposable
     public CameraEventTests() => (usmap, bp) = BlueprintFixture.Write(dir);
     public void Dispose() => Directory.Delete(dir, true);
 
-    static (int Code, string Out, string Err) Run(params string[] args)
-    {
-        TextWriter o = Console.Out, e = Console.Error;
-        var so = new StringWriter(); var se = new StringWriter();
-        Console.SetOut(so); Console.SetError(se);
-        try { return (Program.Main(args), so.ToString(), se.ToString()); }
-        finally { Console.SetOut(o); Console.SetError(e); }
-    }
 
     /// edit-kismet with one op on Event_A; returns the written package.
     string Edit(string set, string export = "Event_A")

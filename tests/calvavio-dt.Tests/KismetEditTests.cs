@@ -9,6 +9,8 @@ using UAssetAPI.UnrealTypes;
 using UAssetAPI.Unversioned;
 using Xunit;
 
+using static CalvavioDt.Tests.Cli;
+
 namespace CalvavioDt.Tests;
 
 public class KismetEditTests
@@ -30,14 +32,6 @@ public class KismetEditTests
         output = Path.Combine(dir, "out.uasset");
     }
 
-    static (int Code, string Out, string Err) Run(params string[] args)
-    {
-        TextWriter o = Console.Out, e = Console.Error;
-        var so = new StringWriter(); var se = new StringWriter();
-        Console.SetOut(so); Console.SetError(se);
-        try { return (Program.Main(args), so.ToString(), se.ToString()); }
-        finally { Console.SetOut(o); Console.SetError(e); }
-    }
 
     (int Code, string Out, string Err) Edit(string ops, string? from = null, string? to = null)
     {
@@ -133,6 +127,18 @@ public class KismetEditTests
         Assert.True(code == 0, err);
         Assert.Equal(comment, (string?)Dump(output)["1:Event_A"]!["Comment"] ?? "");
         AssertPrintedSizes(stdout, "Event_A");
+    }
+
+    // A path with an array index sets one element's member; the other elements stay.
+    [Theory]
+    [InlineData("Points[1].Y", """[{"$struct": "BTL_POINT", "X": 1, "Y": 2}, {"$struct": "BTL_POINT", "X": 3, "Y": 7}]""")]
+    [InlineData("Points[2].Y", "'Points[2]' out of range (2)")]
+    [InlineData("Comment[0]", "'Comment' is not an array constant")]
+    public void ArrayIndexPathsSetOneElement(string path, string expected)
+    {
+        var (code, _, err) = Edit($$$"""{"export": "Event_A", "set": {"{{{path}}}": 7}}""");
+        if (code == 0) Assert.True(JToken.DeepEquals(JArray.Parse(expected), Dump(output)["1:Event_A"]!["Points"]));
+        else Assert.Equal(expected, err.Trim());
     }
 
     [Theory]

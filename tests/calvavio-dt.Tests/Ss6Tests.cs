@@ -3,6 +3,8 @@
 using Newtonsoft.Json.Linq;
 using Xunit;
 
+using static CalvavioDt.Tests.Cli;
+
 namespace CalvavioDt.Tests;
 
 public class Ss6Tests : IDisposable
@@ -50,14 +52,6 @@ public class Ss6Tests : IDisposable
 
     public void Dispose() => Directory.Delete(dir, true);
 
-    static (int Code, string Out, string Err) Run(params string[] args)
-    {
-        TextWriter o = Console.Out, e = Console.Error;
-        var so = new StringWriter(); var se = new StringWriter();
-        Console.SetOut(so); Console.SetError(se);
-        try { return (Program.Main(args), so.ToString(), se.ToString()); }
-        finally { Console.SetOut(o); Console.SetError(e); }
-    }
 
     /// Writes the spec with edits (path, JSON value; "-" removes; a missing last member is added); returns its path.
     string Spec(string json, params string?[] edits)

@@ -2,6 +2,8 @@
 using Newtonsoft.Json.Linq;
 using Xunit;
 
+using static CalvavioDt.Tests.Cli;
+
 namespace CalvavioDt.Tests;
 
 public class VisibilityEventTests
@@ -10,14 +12,6 @@ public class VisibilityEventTests
     const string Aura = "EventType:'NativeAuraVisibility',NativeAura_UnitId:4,NativeAura_IsVisible:";
     const string Stage = "EventType:'NativeStageVisibility',NativeStageVisibility_UnitId:3,NativeStageVisibility_Restore:";
 
-    static (int Code, string Out, string Err) Run(params string[] args)
-    {
-        TextWriter stdout = Console.Out, stderr = Console.Error;
-        var (o, e) = (new StringWriter(), new StringWriter());
-        Console.SetOut(o); Console.SetError(e);
-        try { return (Program.Main(args), o.ToString(), e.ToString()); }
-        finally { Console.SetOut(stdout); Console.SetError(stderr); }
-    }
 
     static (string Dir, string Usmap, string Blueprint) Fixture()
     {
