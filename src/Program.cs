@@ -50,9 +50,11 @@ static class Program
                     Need(3);
                     var asset = new UAsset(list[1], EngineVersion.VER_UE4_27, usmap);
                     var ops = JToken.Parse(File.ReadAllText(list[2]));
+                    int changed = 0;
                     foreach (JObject op in ops is JArray array ? array : new JArray(ops))
-                        KismetTools.Edit(asset, usmap, op);
+                        changed += KismetTools.Edit(asset, usmap, op);
                     asset.Write(list[3]);
+                    Console.WriteLine($"edit-kismet: {list[3]} ({changed} changed)");
                     return 0;
                 }
                 case "make-choice": Need(4); return ChoiceSequence.Build(list, usmap);
