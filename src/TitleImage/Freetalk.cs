@@ -56,8 +56,8 @@ internal static class ChoiceSequence
             asset.Imports.Add(new Import("/Script/CoreUObject", kind, outer, name, false, asset));
             return FPackageIndex.FromImport(asset.Imports.Count - 1);
         }
-        var choice = Imp("OpenChoiceDialog", "Object", director);
-        var wait = Imp("DialogWait", "Object", director);
+        var choice = Imp("OpenChoiceDialog", "Function", director);
+        var wait = Imp("DialogWait", "Function", director);
         var tagPackage = Imp("/Script/GameplayTags", "Package", new FPackageIndex(0));
         var tag = Imp("GameplayTag", "Object", tagPackage);
         void Eq(string name, FPackageIndex target, int size, KismetExpression[] parameters)

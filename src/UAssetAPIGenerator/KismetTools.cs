@@ -218,7 +218,7 @@ public static partial class KismetTools
                         if (!JToken.DeepEquals(actual, kv.Value))
                         {
                             var as_ = actual.ToString(); var es = kv.Value!.ToString();
-                            if (as_ != es && Strip(as_) != Strip(es) && !as_.EndsWith(es)) { ok = false; break; }
+                            if (as_ != es && (actual.Type != JTokenType.String || Strip(as_) != Strip(es) && !(as_.EndsWith(es) && "/.:".Contains(as_[^(es.Length + 1)])))) { ok = false; break; }
                         }
                     }
                     if (!ok) continue;

@@ -94,7 +94,7 @@ public static partial class KismetTools
 
         internal FPackageIndex ImportStruct(string p, string n) => FindOrImport("/Script/CoreUObject", n, "ScriptStruct", ImportPackage(p));
 
-        internal FPackageIndex ImportFunction(string p, string c, string n) => FindOrImport("/Script/CoreUObject", n, "Object", ImportClass(p, c));
+        internal FPackageIndex ImportFunction(string p, string c, string n) => FindOrImport("/Script/CoreUObject", n, "Function", ImportClass(p, c));
 
         internal FPackageIndex MathFunction(string n) => ImportFunction("/Script/Engine", "KismetMathLibrary", n);
 
@@ -239,7 +239,7 @@ public static partial class KismetTools
 
         internal FPackageIndex ImportStruct(string p, string n) => FindOrImport("/Script/CoreUObject", n, "ScriptStruct", ImportPackage(p));
 
-        internal FPackageIndex ImportFunction(string p, string c, string n) => FindOrImport("/Script/CoreUObject", n, "Object", ImportClass(p, c));
+        internal FPackageIndex ImportFunction(string p, string c, string n) => FindOrImport("/Script/CoreUObject", n, "Function", ImportClass(p, c));
 
         internal KismetPropertyPointer PropertyPointer(FPackageIndex owner, params string[] path) =>
             new KismetPropertyPointer(new FFieldPath { Path = path.Select(n => FName.FromString(asset, n)).ToArray(), ResolvedOwner = owner });

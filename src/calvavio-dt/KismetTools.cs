@@ -73,7 +73,7 @@ public static partial class KismetTools
         foreach (var field in FramingNumbers)
         {
             var token = set["NativeParticipantCamera_" + field];
-            var value = token?.Value<double>() ?? double.NaN;
+            var value = token?.Type is JTokenType.Integer or JTokenType.Float ? token.Value<double>() : double.NaN;
             var (min, max) = field == "HeightFraction" ? (0.1, 0.75) : field == "MaxFocalLength" ? (8d, 80d) : (0.15, 0.85);
             if (token == null || token.Type is not (JTokenType.Integer or JTokenType.Float) || !double.IsFinite(value) || value < min || value > max)
                 throw new System.IO.InvalidDataException("NativeParticipantCamera invalid framing parameter " + field);

@@ -338,7 +338,7 @@ static class Ss6Spec
         foreach (var extra in ((spec["packs"] as JArray) ?? new JArray()).Cast<JObject>())
             RegisterName(extra["animePackName"], extra, "pack " + packIndex++, packs, ref packNames);
         var byPackName = packs.ToDictionary(p => p.Name, p => (p.Obj["animations"] as JArray ?? new JArray()).OfType<JObject>().Select(a => (name: a.Value<string>("name") ?? "", isSetup: a["isSetup"]?.Type == JTokenType.Boolean && a.Value<bool>("isSetup"))).ToList(), StringComparer.OrdinalIgnoreCase);
-        var hasInstancePart = packs.ToDictionary(p => p.Name, p => (p.Obj["model"]?["parts"] as JArray ?? new JArray()).OfType<JObject>().Any(q => q.Value<string>("type") == "Instance"), StringComparer.OrdinalIgnoreCase);
+        var hasInstancePart = packs.ToDictionary(p => p.Name, p => ((p.Obj["model"] as JObject)?["parts"] as JArray ?? new JArray()).OfType<JObject>().Any(q => q.Value<string>("type") == "Instance"), StringComparer.OrdinalIgnoreCase);
 
         foreach (var pack in packs)
         {
@@ -469,7 +469,7 @@ static class Ss6Spec
             var meshCell = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (var mesh in pack.Parts.Where(q => q.Type == "Mesh"))
             {
-                var frame = setup["parts"]?[mesh.Name]?["Cell"] as JArray;
+                var frame = (setup["parts"]?[mesh.Name] as JObject)?["Cell"] as JArray;
                 var key = (frame?.FirstOrDefault()) as JArray;
                 if (key == null || key.Count < 2 || key[1].Type != JTokenType.String)
                     throw Fail("RF406", aWhere + " Mesh part '" + mesh.Name + "' has no Cell key in Setup");

@@ -52,7 +52,7 @@ public static partial class KismetTools
         foreach (string key in FocusNumbers)
         {
             var token = set["NativeParticipantCamera_" + key];
-            double value = token?.Value<double>() ?? double.NaN;
+            double value = token?.Type is JTokenType.Integer or JTokenType.Float ? token.Value<double>() : double.NaN;
             var range = key == "HeightFraction" ? (0.1, 0.75) : key == "ZoomFactor" ? (0.5, 3.0) : (0.15, 0.85);
             if (token?.Type is not (JTokenType.Integer or JTokenType.Float) || !double.IsFinite(value) || value < range.Item1 || value > range.Item2)
                 throw new InvalidDataException("NativeParticipantCamera invalid focus parameter " + key);

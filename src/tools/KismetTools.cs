@@ -37,10 +37,10 @@ public static partial class KismetTools
                     || set.Value<double>("NativeActorRootSnapshot_HeightFraction") is < 0 or > 1)) ||
             (set.ContainsKey("NativeActorRootSnapshot_SortLayer")
                 && (set["NativeActorRootSnapshot_SortLayer"]?.Type != JTokenType.Integer
-                    || set.Value<int>("NativeActorRootSnapshot_SortLayer") is not (-2 or -1))) ||
+                    || set.Value<long>("NativeActorRootSnapshot_SortLayer") is not (-2 or -1))) ||
             (set.ContainsKey("NativeActorRootSnapshot_TargetIndex")
                 && (set["NativeActorRootSnapshot_TargetIndex"]?.Type != JTokenType.Integer
-                    || set.Value<int>("NativeActorRootSnapshot_TargetIndex") is < 0 or > 15
+                    || set.Value<long>("NativeActorRootSnapshot_TargetIndex") is < 0 or > 15
                     || !set.Value<bool>("NativeActorRootSnapshot_IsTarget"))) ||
             set.Value<string>("EventType") != RootSnapshotEvent ||
             set["NativeActorRootSnapshot_Id"]?.Type != JTokenType.String ||

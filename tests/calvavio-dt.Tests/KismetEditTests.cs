@@ -101,13 +101,17 @@ public class KismetEditTests
         Assert.False(File.Exists(output));
     }
 
-    // A match value equals the dumped value, or its text after the last '/' or '.', or ends the dumped value.
+    // A match value equals the dumped value or, for text, its text after the last '/' or '.', or ends the dumped text
+    // after a '/', '.' or ':'; a number never matches another number that merely ends with it.
     [Theory]
     [InlineData("""{"Comment": "look"}""", "Event_A")]
     [InlineData("""{"Comment": "/Game/Notes/x.look"}""", "Event_A")]
     [InlineData("""{"Unit_MoveToTarget_PartName": "Skeleton/NULL_Head"}""", "Event_C")]
     [InlineData("""{"Camera_SetLookAtTarget_AddLocation.z": 30}""", "Event_A")]
     [InlineData("""{"Comment": "looks"}""", "")]
+    [InlineData("""{"Comment": "ook"}""", "")]
+    [InlineData("""{"Camera_SetLookAtTarget_Frame": 0}""", "Event_B,Event_C")]
+    [InlineData("""{"Unit_MoveToTarget_EasingBlendExp": 2.5}""", "")]
     [InlineData("""{"Camera_Roll": 0}""", "")]
     public void MatchSelectsConstantsByValueOrSuffix(string match, string expected)
     {

@@ -101,7 +101,7 @@ public static partial class KismetTools
 
         internal FPackageIndex MemberImport(string package, string owner, string name)
         {
-            return FindOrAddImport("/Script/CoreUObject", name, "Object", ClassImport(package, owner));
+            return FindOrAddImport("/Script/CoreUObject", name, "Function", ClassImport(package, owner));
         }
 
         internal KismetPropertyPointer Pointer(FPackageIndex owner, params string[] path)
@@ -184,7 +184,7 @@ public static partial class KismetTools
 
         internal FPackageIndex MemberImport(string p, string c, string n)
         {
-            return FindOrAddImport("/Script/CoreUObject", n, "Object", ClassImport(p, c));
+            return FindOrAddImport("/Script/CoreUObject", n, "Function", ClassImport(p, c));
         }
 
         internal KismetPropertyPointer Pointer(FPackageIndex owner, params string[] path)
@@ -289,7 +289,7 @@ public static partial class KismetTools
 
         internal FPackageIndex MemberImport(string p, string c, string n)
         {
-            return FindOrAddImport("/Script/CoreUObject", n, "Object", ClassImport(p, c));
+            return FindOrAddImport("/Script/CoreUObject", n, "Function", ClassImport(p, c));
         }
 
         internal KismetPropertyPointer Pointer(FPackageIndex owner, params string[] path)
@@ -407,7 +407,7 @@ public static partial class KismetTools
 
         internal FPackageIndex MemberImport(string p, string c, string n)
         {
-            return FindOrAddImport("/Script/CoreUObject", n, "Object", ClassImport(p, c));
+            return FindOrAddImport("/Script/CoreUObject", n, "Function", ClassImport(p, c));
         }
 
         internal KismetPropertyPointer Pointer(FPackageIndex owner, params string[] path)

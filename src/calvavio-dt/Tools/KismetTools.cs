@@ -25,7 +25,7 @@ public static partial class KismetTools
         foreach (string number in ScreenNumbers)
         {
             JToken? token = set["NativeScreenPlane_" + number];
-            double value = token is null ? double.NaN : token.Value<double>();
+            double value = token?.Type is JTokenType.Float or JTokenType.Integer ? token.Value<double>() : double.NaN;
             var (minimum, maximum) = number switch
             {
                 "SourceWidth" or "SourceHeight" => (1d, 8192d),

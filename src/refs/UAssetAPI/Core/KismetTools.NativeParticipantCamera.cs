@@ -40,7 +40,7 @@ public static partial class KismetTools
 		public FPackageIndex LP(string n) => Ref("/Script/CoreUObject", n, "Package", new FPackageIndex(0));
 		public FPackageIndex Cls(string p, string n) => Ref("/Script/CoreUObject", n, "Class", LP(p));
 		public FPackageIndex LS(string p, string n) => Ref("/Script/CoreUObject", n, "ScriptStruct", LP(p));
-		public FPackageIndex LC(string p, string c, string n) => Ref("/Script/CoreUObject", n, "Object", Cls(p, c));
+		public FPackageIndex LC(string p, string c, string n) => Ref("/Script/CoreUObject", n, "Function", Cls(p, c));
 		public FPackageIndex M(string n) => LC("/Script/Engine", "KismetMathLibrary", n);
 		public KismetPropertyPointer Ptr(FPackageIndex owner, params string[] path) => new(new FFieldPath { Path = path.Select(n => FName.FromString(asset, n)).ToArray(), ResolvedOwner = owner });
 		public KismetPropertyPointer P(string n) => Ptr(parameter.Item1, prefix + n);

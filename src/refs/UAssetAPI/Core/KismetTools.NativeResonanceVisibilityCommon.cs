@@ -30,7 +30,7 @@ public static partial class KismetTools
 		}
 		public FPackageIndex Package(string n) => I("/Script/CoreUObject", n, "Package", new FPackageIndex(0));
 		public FPackageIndex Cls(string p, string n) => I("/Script/CoreUObject", n, "Class", Package(p));
-		public FPackageIndex Fn(string p, string c, string n) => I("/Script/CoreUObject", n, "Object", Cls(p, c));
+		public FPackageIndex Fn(string p, string c, string n) => I("/Script/CoreUObject", n, "Function", Cls(p, c));
 		public FPackageIndex Arr(string n) => Fn("/Script/Engine", "KismetArrayLibrary", n);
 		public FPackageIndex Math(string n) => Fn("/Script/Engine", "KismetMathLibrary", n);
 		public KismetPropertyPointer Ptr(FPackageIndex owner, params string[] path) => new(new FFieldPath { Path = path.Select(n => FName.FromString(asset, n)).ToArray(), ResolvedOwner = owner });
