@@ -101,7 +101,7 @@ public static partial class KismetTools
                 !double.IsFinite(point.Value<double>(k!))))
             throw new InvalidDataException(
                 "NativeStageCamera requires a positive unit ID and finite {x,y,z} offset only");
-        int frames = pan ? set.Value<int?>("NativeStageCamera_Frame") ?? -1 : 0;
+        long frames = pan ? (set["NativeStageCamera_Frame"]?.Type == JTokenType.Integer ? set.Value<long>("NativeStageCamera_Frame") : -1) : 0;
         string easing = pan ? set.Value<string>("NativeStageCamera_EasingType") ?? "" : "Linear";
         if (pan && (set["NativeStageCamera_Frame"]?.Type != JTokenType.Integer ||
             frames < 1 || frames > 3600 || easing is not
@@ -131,7 +131,7 @@ public static partial class KismetTools
         fn.ScriptBytecode = StageCameraCode(asset, m, fn, template,
             set.Value<int>("NativeStageCamera_UnitId"),
             new FVector(point.Value<double>("x"), point.Value<double>("y"),
-                point.Value<double>("z")), out var dependencies, frames, easing);
+                point.Value<double>("z")), out var dependencies, (int)frames, easing);
         fn.ScriptBytecodeSize = AuraBytes(asset, fn.ScriptBytecode).Item2;
         fn.CreateBeforeSerializationDependencies ??= [];
         foreach (var dependency in dependencies)
