@@ -14,7 +14,7 @@ using UAssetAPI.UnrealTypes;
 
 public static partial class KismetTools
 {
-    sealed partial class bg
+    sealed partial class RootSnapshotAccess
     {
         internal void AddRootLocal(string n, FProperty property, string type, int size)
         {
@@ -50,9 +50,9 @@ public static partial class KismetTools
             return checked((uint)KismetTools.AuraBytes(asset, code).Item2);
         }
 
-        internal FPackageIndex MathFunction(string name, ref KismetTools.bk math)
+        internal FPackageIndex MathFunction(string name, ref MathLibrary math)
         {
-            return ImportFunction(math.mathClass, "KismetMathLibrary", name);
+            return ImportFunction(math.package, "KismetMathLibrary", name);
         }
     }
 
@@ -368,7 +368,7 @@ public static partial class KismetTools
         }
     }
 
-    sealed partial class co
+    sealed partial class GroundApproachAccess
     {
         public UAsset asset;
         public List<FPackageIndex> refs;

@@ -12,18 +12,14 @@ using UAssetAPI.UnrealTypes;
 
 public static partial class KismetTools
 {
-    private sealed partial class co
+    private sealed partial class GroundApproachAccess
     {
-        internal KismetExpression vp()
+        internal KismetExpression Unit()
         {
-            FPackageIndex obj = getter;
-            KismetExpression[] array = new KismetExpression[2];
-            array[0] = new EX_IntConst { Value = unitId };
-            array[1] = new EX_False();
-            return es(obj, array);
+            return es(getter, new KismetExpression[] { new EX_IntConst { Value = unitId }, new EX_False() });
         }
 
-        internal EX_Context_FailSilent vq(KismetExpression obj, KismetExpression rhs, KismetPropertyPointer result)
+        internal EX_Context_FailSilent Context(KismetExpression obj, KismetExpression rhs, KismetPropertyPointer result)
         {
             return new EX_Context_FailSilent
             {
@@ -35,48 +31,43 @@ public static partial class KismetTools
             };
         }
 
-        internal KismetExpression vr(KismetExpression obj, FPackageIndex cls, string n)
+        internal KismetExpression Member(KismetExpression obj, FPackageIndex cls, string n)
         {
-            KismetExpression c = obj;
-            EX_InstanceVariable eX_InstanceVariable = new EX_InstanceVariable();
-            eX_InstanceVariable.Variable = Pointer(cls, n);
-            return vq(c, eX_InstanceVariable, Pointer(cls, n));
+            return Context(obj, new EX_InstanceVariable { Variable = Pointer(cls, n) }, Pointer(cls, n));
         }
-        internal KismetExpression vs()
+        internal KismetExpression TargetUnitList()
         {
-            return vr(Parameter(), eventClass, "m_TargetUnitList");
+            return Member(Parameter(), eventClass, "m_TargetUnitList");
         }
-        internal KismetExpression vt()
+        internal KismetExpression FirstTarget()
         {
             return new EX_ArrayGetByRef
             {
-                ArrayVariable = vs(),
+                ArrayVariable = TargetUnitList(),
                 ArrayIndex = new EX_IntZero()
             };
         }
 
-        internal KismetExpression vu()
+        internal KismetExpression TargetPlayerComponent()
         {
-            return vr(vt(), unitClass, "m_pSsPlayerComponent");
+            return Member(FirstTarget(), unitClass, "m_pSsPlayerComponent");
         }
 
-        internal KismetExpression vv(KismetExpression obj, FPackageIndex f, params KismetExpression[] args)
+        internal KismetExpression CallFinal(KismetExpression obj, FPackageIndex f, params KismetExpression[] args)
         {
-            return vq(obj, new EX_FinalFunction
+            return Context(obj, new EX_FinalFunction
             {
                 StackNode = f,
                 Parameters = args
             }, Pointer(f, "ReturnValue"));
         }
 
-        internal KismetExpression vw()
+        internal KismetExpression PartName()
         {
-            EX_NameConst eX_NameConst = new EX_NameConst();
-            eX_NameConst.Value = FName.FromString(asset, part);
-            return eX_NameConst;
+            return new EX_NameConst { Value = FName.FromString(asset, part) };
         }
 
-        internal int vx(string n)
+        internal int FieldIndex(string n)
         {
             int num = props.FindIndex((UsmapProperty p) => p.Name == n);
             if (num < 0)
@@ -86,7 +77,7 @@ public static partial class KismetTools
             return num;
         }
 
-        internal KismetExpression vy(KismetExpression e, int i)
+        internal KismetExpression ZeroField(KismetExpression e, int i)
         {
             if (i != offsetIndex)
             {
@@ -98,9 +89,8 @@ public static partial class KismetTools
             };
         }
     }
-    [StructLayout(LayoutKind.Auto)]
-    private struct bk
+    private struct MathLibrary
     {
-        public string mathClass;
+        public string package;
     }
 }

@@ -50,7 +50,7 @@ public static partial class KismetTools
             code.Add(ey(Arr("Array_Remove"), new KismetExpression[] { L(n), ey(Arr("Array_LastIndex"), new KismetExpression[] { L(n) }) }));
     }
 
-    private sealed class az
+    private sealed class ScreenPlaneAccess
     {
         public JObject @set;
         public UAsset asset;
@@ -203,7 +203,7 @@ public static partial class KismetTools
         }
     }
 
-    private sealed partial class bg
+    private sealed partial class RootSnapshotAccess
     {
         public UAsset asset;
         public List<FPackageIndex> refs;

@@ -120,7 +120,7 @@ public static partial class KismetTools
         UAsset asset,Usmap m,FunctionExport fn,EX_StructConst template,int unitId,
         int frames,string part,FVector offset,out List<FPackageIndex> dependencies)
     {
-        var b=new co(); b.asset=asset; b.unitId=unitId; b.part=part;
+        var b=new GroundApproachAccess(); b.asset=asset; b.unitId=unitId; b.part=part;
         b.refs=new List<FPackageIndex>();
         b.getter=b.MemberImport("/Script/mucha","CPP_BFL_Battle",AuraGetter);
         var valid=b.MemberImport("/Script/Engine","KismetSystemLibrary","IsValid");
@@ -139,9 +139,9 @@ public static partial class KismetTools
            template.Value.Length!=b.props.Count)
             throw new InvalidDataException(
                 "NativeGroundApproach requires complete native battle-event schema");
-        b.offsetIndex=b.vx("Unit_MoveToTarget_AddLocation");
+        b.offsetIndex=b.FieldIndex("Unit_MoveToTarget_AddLocation");
         var ev=new EX_StructConst{Struct=template.Struct,StructSize=template.StructSize,
-            Value=template.Value.Select(b.vy).ToArray()};
+            Value=template.Value.Select(b.ZeroField).ToArray()};
         SetPath(b.asset,m,ev,"EventType",JToken.FromObject("UnitMoveToTarget"));
         SetPath(b.asset,m,ev,"Unit_MoveToTarget_Frame",JToken.FromObject(frames));
         SetPath(b.asset,m,ev,"Unit_MoveToTarget_PartName",JToken.FromObject(b.part));
@@ -153,17 +153,17 @@ public static partial class KismetTools
         ev.Value[b.offsetIndex]=es(add,new KismetExpression[]{
             new EX_VectorConst{Value=offset},
             es(mul,new KismetExpression[]{es(sub,new KismetExpression[]{
-                b.vv(b.vp(),location),
-                b.vv(b.vu(),socketLocation,b.vw())}),
+                b.CallFinal(b.Unit(),location),
+                b.CallFinal(b.TargetPlayerComponent(),socketLocation,b.PartName())}),
                 new EX_VectorConst{Value=new FVector(0,0,1)}})});
         var code=new KismetExpression[]{
             new EX_JumpIfNot{BooleanExpression=es(valid,new KismetExpression[]{b.Parameter()})},
-            new EX_JumpIfNot{BooleanExpression=es(valid,new KismetExpression[]{b.vp()})},
+            new EX_JumpIfNot{BooleanExpression=es(valid,new KismetExpression[]{b.Unit()})},
             new EX_JumpIfNot{BooleanExpression=es(validIndex,new KismetExpression[]{
-                b.vs(),new EX_IntZero()})},
-            new EX_JumpIfNot{BooleanExpression=es(valid,new KismetExpression[]{b.vt()})},
-            new EX_JumpIfNot{BooleanExpression=es(valid,new KismetExpression[]{b.vu()})},
-            new EX_JumpIfNot{BooleanExpression=b.vv(b.vu(),hasSocket,b.vw())},
+                b.TargetUnitList(),new EX_IntZero()})},
+            new EX_JumpIfNot{BooleanExpression=es(valid,new KismetExpression[]{b.FirstTarget()})},
+            new EX_JumpIfNot{BooleanExpression=es(valid,new KismetExpression[]{b.TargetPlayerComponent()})},
+            new EX_JumpIfNot{BooleanExpression=b.CallFinal(b.TargetPlayerComponent(),hasSocket,b.PartName())},
             new EX_LocalVirtualFunction{VirtualFunctionName=FName.FromString(b.asset,
                 "SeqBattleEvent"),Parameters=new KismetExpression[]{b.Parameter(),ev}},
             new EX_Return{ReturnExpression=new EX_Nothing()},

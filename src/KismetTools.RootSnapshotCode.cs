@@ -13,7 +13,7 @@ using UAssetAPI.UnrealTypes;
 public static partial class KismetTools {
     static KismetExpression[] RootSnapshotCode(UAsset asset, FunctionExport fn, JObject set, bool addLocals, out List<FPackageIndex> dependencies) {
         ValidateRootSnapshot(set); var refs = new List<FPackageIndex>();
-        var g = new bg { asset = asset, refs = refs, set = set, fn = fn, addLocals = addLocals }; var math = new bk { mathClass = "/Script/Engine" };
+        var g = new RootSnapshotAccess { asset = asset, refs = refs, set = set, fn = fn, addLocals = addLocals }; var math = new MathLibrary { package = "/Script/Engine" };
         g.eventClass = g.ImportClass("/Script/mucha", "CPP_BtlSequencerEvent"); g.jobClass = g.ImportClass("/Script/mucha", "CPP_BtlJob");
         g.generated = g.ImportStruct("/Script/mucha", "BTL_GENERATED_SPRITESTUDIO_ACTOR_INSTANCE");
         var hit = g.ImportStruct("/Script/Engine", "HitResult"); var valid = g.ImportFunction("/Script/Engine", "KismetSystemLibrary", "IsValid");

@@ -26,7 +26,7 @@ public static partial class KismetTools
                 => !unused.Contains(p.Name.ToString()))];
         }
         var refs = new List<FPackageIndex>();
-        var b = new az { @set = set, asset = asset, refs = refs, fn = fn, addLocals = addLocals };
+        var b = new ScreenPlaneAccess { @set = set, asset = asset, refs = refs, fn = fn, addLocals = addLocals };
         var actorClass = b.ImportClass("/Script/Engine", "Actor");
         var battleClass = b.battleClass = b.ImportClass("/Script/mucha", "CPP_BtlUnit");
         b.eventClass = b.ImportClass("/Script/mucha", "CPP_BtlSequencerEvent");
