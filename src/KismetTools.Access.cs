@@ -56,16 +56,6 @@ public static partial class KismetTools
         }
     }
 
-    sealed class UnusedFilter
-    {
-        public HashSet<string> unused;
-
-        internal bool IsUsed(FProperty p)
-        {
-            return !unused.Contains(p.Name.ToString());
-        }
-    }
-
     sealed class NiagaraAccess
     {
         public UAsset asset;

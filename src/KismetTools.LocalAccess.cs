@@ -72,8 +72,6 @@ public static partial class KismetTools
         public FPackageIndex battleClass;
         public FPackageIndex getCameraRotation;
 
-        internal bool IsUnset(string n) => !@set.ContainsKey("NativeScreenPlane_" + n);
-
         internal FPackageIndex FindOrImport(string package, string name, string kind, FPackageIndex outer)
         {
             var index = asset.Imports.FindIndex(v => v.ObjectName.ToString() == name && v.OuterIndex.Index == outer.Index);

@@ -120,11 +120,11 @@ public static partial class KismetTools
 		KismetExpression delta = b.Call("Subtract_VectorVector", point, b.Fn(b.Caster(), b.actorLocation));
 		b.props = SchemaProps(m, "BTL_SEQUENCE_PARAMETER"); if (StructName(b.asset,b.template.Struct) != "BTL_SEQUENCE_PARAMETER" || b.template.Value.Length != b.props.Count) throw new InvalidDataException("NativeParticipantCamera requires the complete native battle-event schema");
 		var lookAt = b.Constant("CameraSetLookAtTarget", "Camera_SetLookAtTarget");
-		((KismetExpression[])((EX_StructConst)lookAt).Value)[b.Idx("Camera_SetLookAtTarget_AddLocation")] = delta;
+		lookAt.Value[b.Idx("Camera_SetLookAtTarget_AddLocation")] = delta;
 		SetPath(asset, m, lookAt, "Camera_SetLookAtTarget_Id", new JValue(-1));
-		if (target) { lookAt=b.Constant("CameraSetViewLocation","Camera_SetViewLocation");((KismetExpression[])((EX_StructConst)lookAt).Value)[b.Idx("Camera_SetViewLocation_Location")]=b.Call("Subtract_VectorVector",point,b.Call("Multiply_VectorFloat",b.L("Forward"),b.L("Depth")));SetPath(asset,m,lookAt,"Camera_SetViewLocation_RelativeLocation",new JValue(false));}
+		if (target) { lookAt=b.Constant("CameraSetViewLocation","Camera_SetViewLocation");lookAt.Value[b.Idx("Camera_SetViewLocation_Location")]=b.Call("Subtract_VectorVector",point,b.Call("Multiply_VectorFloat",b.L("Forward"),b.L("Depth")));SetPath(asset,m,lookAt,"Camera_SetViewLocation_RelativeLocation",new JValue(false));}
 		var zoomEvent = b.Constant("CameraSetZoomInOut", "Camera_SetZoomInOut");
-		((KismetExpression[])((EX_StructConst)zoomEvent).Value)[b.Idx("Camera_SetZoomInOut_Value")] = b.Call("Conv_DoubleToFloat", b.L("Lens"));
+		zoomEvent.Value[b.Idx("Camera_SetZoomInOut_Value")] = b.Call("Conv_DoubleToFloat", b.L("Lens"));
 		SetPath(asset, m, zoomEvent, "Camera_SetZoomInOut_RelativeValue", new JValue(false));
 		foreach (var evt in pan ? new[] { lookAt } : zoom ? new[] { zoomEvent } : new[] { lookAt, zoomEvent })
 			code.Add(new EX_LocalVirtualFunction {

@@ -54,7 +54,7 @@ public static partial class KismetTools
         t.Local("Index", new FGenericProperty(), "IntProperty", 4);
         // A settings object without an aura choice drops any earlier aura marker.
         if (t.addLocals && !auraMode)
-            ((StructExport)t.fn).LoadedProperties = ((StructExport)t.fn).LoadedProperties
+            t.fn.LoadedProperties = t.fn.LoadedProperties
                 .Where(p => p.Name.ToString() != "FFBE_ResonanceVisibility_HideAura").ToArray();
         if (auraMode)
             t.Local("HideAura", new FGenericProperty(), "IntProperty", 4);

@@ -203,10 +203,7 @@ public static partial class KismetTools
 
     internal static EX_CallMath er(FPackageIndex f, params KismetExpression[] args)
         => new() { StackNode = f, Parameters = args };
-    internal static KismetExpression eu(double n) => new EX_DoubleConst { Value = n };
     internal static EX_CallMath es(FPackageIndex f, params KismetExpression[] args)
-        => new() { StackNode = f, Parameters = args };
-    internal static EX_CallMath et(FPackageIndex f, params KismetExpression[] args)
         => new() { StackNode = f, Parameters = args };
 
     internal static EX_CallMath ev(FPackageIndex f, params KismetExpression[] args)

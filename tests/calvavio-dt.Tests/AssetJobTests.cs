@@ -1,4 +1,4 @@
-// Issue 4: make-texture, make-choice and extract-acb on the Ss6Fixtures donors.
+// make-texture, make-choice and extract-acb on the Ss6Fixtures donors.
 #nullable enable
 using System.Buffers.Binary;
 using UAssetAPI;

@@ -1,4 +1,4 @@
-// Issue 6: the camera events (NativeStageCamera, NativeParticipantCamera midpoint/framing/focus, NativeGroundApproach)
+// The camera events (NativeStageCamera, NativeParticipantCamera midpoint/framing/focus, NativeGroundApproach)
 // run through edit-kismet and read back through dump-kismet.
 #nullable enable
 using Newtonsoft.Json.Linq;

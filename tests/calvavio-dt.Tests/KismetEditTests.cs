@@ -1,4 +1,4 @@
-// Issues 5 and 7: dump-kismet and edit-kismet on the donor's struct constants, and the NativeScreenPlane and
+// dump-kismet and edit-kismet on the donor's struct constants, and the NativeScreenPlane and
 // NativeActorRootSnapshot events written by edit-kismet and read back by dump-kismet.
 #nullable enable
 using System.Text.RegularExpressions;

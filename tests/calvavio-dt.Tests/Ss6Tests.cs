@@ -1,4 +1,4 @@
-// Issue 4: check-ss6, make-ss6 and dump-ss6 on the Ss6Fixtures donor, and the spec rules they rest on.
+// check-ss6, make-ss6 and dump-ss6 on the Ss6Fixtures donor, and the spec rules they rest on.
 #nullable enable
 using Newtonsoft.Json.Linq;
 using Xunit;

@@ -1,4 +1,4 @@
-// Issue 8: NativeResonanceVisibility, NativeAuraVisibility and NativeStageVisibility through edit-kismet and dump-kismet.
+// NativeResonanceVisibility, NativeAuraVisibility and NativeStageVisibility through edit-kismet and dump-kismet.
 using Newtonsoft.Json.Linq;
 using Xunit;
 
