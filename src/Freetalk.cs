@@ -49,18 +49,18 @@ internal static class ChoiceSequence
         var asset = new UAsset(args[2], EngineVersion.VER_UE4_27, mappings);
         var director = FPackageIndex.FromImport(asset.Imports.FindIndex(i => i.ObjectName.ToString() == "CPP_TalkEventSequenceDirector"));
         if (!director.IsImport()) throw new InvalidDataException("Missing native talk director");
-        FPackageIndex Imp(string name, string kind, FPackageIndex outer)
+        FPackageIndex FindOrImport(string name, string kind, FPackageIndex outer)
         {
             int existing = asset.Imports.FindIndex(i => i.ObjectName.ToString() == name && i.OuterIndex == outer);
             if (existing >= 0) return FPackageIndex.FromImport(existing);
             asset.Imports.Add(new Import("/Script/CoreUObject", kind, outer, name, false, asset));
             return FPackageIndex.FromImport(asset.Imports.Count - 1);
         }
-        var choice = Imp("OpenChoiceDialog", "Function", director);
-        var wait = Imp("DialogWait", "Function", director);
-        var tagPackage = Imp("/Script/GameplayTags", "Package", new FPackageIndex(0));
-        var tag = Imp("GameplayTag", "Object", tagPackage);
-        void Eq(string name, FPackageIndex target, int size, KismetExpression[] parameters)
+        var choice = FindOrImport("OpenChoiceDialog", "Function", director);
+        var wait = FindOrImport("DialogWait", "Function", director);
+        var tagPackage = FindOrImport("/Script/GameplayTags", "Package", new FPackageIndex(0));
+        var tag = FindOrImport("GameplayTag", "Object", tagPackage);
+        void RewriteEvent(string name, FPackageIndex target, int size, KismetExpression[] parameters)
         {
             var function = asset.Exports.OfType<FunctionExport>().Single(x => x.ObjectName.ToString() == name);
             function.ScriptBytecode = new KismetExpression[]
@@ -71,12 +71,12 @@ internal static class ChoiceSequence
             function.CreateBeforeSerializationDependencies.Add(target);
             if (parameters.Length != 0) function.CreateBeforeSerializationDependencies.Add(tag);
         }
-        Eq("TalkPlay_Event", choice, 40, new KismetExpression[]
+        RewriteEvent("TalkPlay_Event", choice, 40, new KismetExpression[]
         {
             new EX_StructConst { Struct = tag, StructSize = 12, Value = new KismetExpression[] {
                 new EX_NameConst { Value = FName.FromString(asset, args[4]) }}}
         });
-        Eq("TalkWait_Event", wait, 13, Array.Empty<KismetExpression>());
+        RewriteEvent("TalkWait_Event", wait, 13, Array.Empty<KismetExpression>());
         asset.Write(args[2]);
         var output = new UAsset(args[2], EngineVersion.VER_UE4_27, mappings);
         foreach (var (name, size) in new[] { ("TalkPlay_Event", 40), ("TalkWait_Event", 13) })

@@ -106,7 +106,7 @@ public static partial class KismetTools
 
         internal KismetExpression Unit()
         {
-            return KismetTools.fb(getter, new KismetExpression[] { new EX_IntConst { Value = unitId }, new EX_False() });
+            return Call(getter, new KismetExpression[] { new EX_IntConst { Value = unitId }, new EX_False() });
         }
 
         internal EX_Context_FailSilent Context(KismetExpression obj, KismetExpression expression, KismetPropertyPointer result = null)
@@ -312,7 +312,7 @@ public static partial class KismetTools
 
         internal KismetExpression Unit()
         {
-            return KismetTools.fd(getter, new KismetExpression[] { new EX_IntConst { Value = unitId }, new EX_False() });
+            return Call(getter, new KismetExpression[] { new EX_IntConst { Value = unitId }, new EX_False() });
         }
 
         internal KismetExpression StageActors()
@@ -324,7 +324,7 @@ public static partial class KismetTools
         {
             EX_ArrayGetByRef element = new EX_ArrayGetByRef();
             element.ArrayVariable = StageActors();
-            element.ArrayIndex = KismetTools.fd(lastIndex, new KismetExpression[] { StageActors() });
+            element.ArrayIndex = Call(lastIndex, new KismetExpression[] { StageActors() });
             return element;
         }
 

@@ -47,7 +47,7 @@ public static partial class KismetTools
         }
 
         internal void RemoveLast(string n) =>
-            code.Add(ey(Arr("Array_Remove"), new KismetExpression[] { L(n), ey(Arr("Array_LastIndex"), new KismetExpression[] { L(n) }) }));
+            code.Add(Call(Arr("Array_Remove"), new KismetExpression[] { L(n), Call(Arr("Array_LastIndex"), new KismetExpression[] { L(n) }) }));
     }
 
     private sealed class ScreenPlaneAccess
@@ -281,7 +281,7 @@ public static partial class KismetTools
         internal KismetExpression Target()
         {
             if (!@set.Value<bool>("NativeActorRootSnapshot_IsTarget"))
-                return er(getter, new KismetExpression[] { LocalVariable("UnitId"), new EX_False() });
+                return Call(getter, new KismetExpression[] { LocalVariable("UnitId"), new EX_False() });
             return TargetUnit();
         }
 

@@ -56,10 +56,10 @@ public static partial class KismetTools
 		public KismetExpression Fn(KismetExpression obj, FPackageIndex f, params KismetExpression[] args) => Ctx(obj, new EX_FinalFunction { StackNode = f, Parameters = args }, Ptr(f, "ReturnValue"));
 		public KismetExpression Member(KismetExpression obj, FPackageIndex cls, string n) => Ctx(obj, new EX_InstanceVariable { Variable = Ptr(cls, n) }, Ptr(cls, n));
 		public KismetExpression Struct(KismetExpression value, FPackageIndex type, string name) => new EX_StructMemberContext { StructExpression = value, StructMemberExpression = Ptr(type, name) };
-		public KismetExpression Params() => new EX_LocalVariable { Variable = Ptr(parameter.Item1, parameter.Item2) };
-		public KismetExpression Param() => Member(Params(), eventClass, "m_pCamera");
-		public KismetExpression Cine() => Fn(Param(), getCine);
-		public KismetExpression Targets() => Member(Params(), eventClass, "m_TargetUnitList");
+		public KismetExpression Parameter() => new EX_LocalVariable { Variable = Ptr(parameter.Item1, parameter.Item2) };
+		public KismetExpression Camera() => Member(Parameter(), eventClass, "m_pCamera");
+		public KismetExpression Cine() => Fn(Camera(), getCine);
+		public KismetExpression Targets() => Member(Parameter(), eventClass, "m_TargetUnitList");
 		public KismetExpression Unit() => targetsShot
 			? (KismetExpression)new EX_ArrayGetByRef { ArrayVariable = Targets(), ArrayIndex = L("Index") }
 			: KismetTools.Call(getter, L("UnitId"), new EX_False());

@@ -71,23 +71,23 @@ public static partial class KismetTools
 		foreach (var n in FocusNumbers) code.Add(b.Assign(n, ew(set.Value<double>("NativeParticipantCamera_" + n))));
 		if (destinationShot) { var o=(JObject)set["NativeParticipantCamera_DestinationOffset"];code.Add(b.Assign("DestinationOffset",new EX_VectorConst{Value=new FVector(o.Value<double>("x"), o.Value<double>("y"), 0)}));code.Add(b.Assign("DestinationPart",new EX_NameConst{Value=FName.FromString(b.asset,set.Value<string>("NativeParticipantCamera_DestinationPart"))}));}
 		var exits = b.exits = new List<EX_JumpIfNot>();
-		b.When(Call(b.valid, b.Params()), exits);
-		b.When(Call(b.valid, b.Param()), exits);
+		b.When(Call(b.valid, b.Parameter()), exits);
+		b.When(Call(b.valid, b.Camera()), exits);
 		b.When(Call(b.valid, b.Cine()), exits);
 		b.When(Call(contains, b.Targets(), new EX_IntZero()), exits);
 		b.When(Call(b.valid, b.Caster()), exits);
-		code.Add(b.Assign("Viewport", Call(viewport, b.Params())));
+		code.Add(b.Assign("Viewport", Call(viewport, b.Parameter())));
 		b.Guard(b.Struct(b.L("Viewport"), vector2Class, "X")); b.Guard(b.Struct(b.L("Viewport"), vector2Class, "Y"));
 		code.Add(b.Assign("Aspect", b.Div(b.Struct(b.L("Viewport"), vector2Class, "X"), b.Struct(b.L("Viewport"), vector2Class, "Y"))));
 		code.Add(b.Assign("Sensor", b.Call("Conv_FloatToDouble", b.Struct(b.Member(b.Cine(), cineClass, "Filmback"), filmClass, "SensorWidth"))));
 		b.Guard(b.L("Sensor"));
 		code.Add(b.Assign("MinLens", b.Call("FMax", ew(8), b.Call("Conv_FloatToDouble", b.Struct(b.Member(b.Cine(), cineClass, "LensSettings"), lensClass, "MinFocalLength")))));
 		code.Add(b.Assign("MaxLens", b.Call("Conv_FloatToDouble", b.Struct(b.Member(b.Cine(), cineClass, "LensSettings"), lensClass, "MaxFocalLength"))));
-		code.Add(b.Assign("DefaultLens", b.Call("Conv_FloatToDouble", b.Fn(b.Param(), defaultFocus))));
+		code.Add(b.Assign("DefaultLens", b.Call("Conv_FloatToDouble", b.Fn(b.Camera(), defaultFocus))));
 		b.Guard(b.L("DefaultLens"));
 		b.When(b.Call("GreaterEqual_DoubleDouble", b.L("MaxLens"), b.L("MinLens")), exits);
-		code.Add(b.Call("BreakTransform", b.Fn(b.Param(), defaultTransform), b.L("CameraLocation"), b.L("CameraRotation"), b.L("CameraScale")));
-		if (fit) code.Add(b.Assign("CameraLocation", b.Fn(b.Param(), b.actorLocation)));
+		code.Add(b.Call("BreakTransform", b.Fn(b.Camera(), defaultTransform), b.L("CameraLocation"), b.L("CameraRotation"), b.L("CameraScale")));
+		if (fit) code.Add(b.Assign("CameraLocation", b.Fn(b.Camera(), b.actorLocation)));
 		if (target) code.Add(b.Assign("CameraRotation", b.Fn(b.Cine(), b.LC("/Script/Engine", "SceneComponent", "K2_GetComponentRotation"))));
 		foreach (var n in new[] { "Forward", "Right", "Up" }) code.Add(b.Assign(n, b.Call("Get" + n + "Vector", b.L("CameraRotation"))));
 		foreach (var n in new[] { "R", "U", "F" }) { code.Add(b.Assign("Min" + n, ew(1e12))); code.Add(b.Assign("Max" + n, ew(-1e12))); }
@@ -109,7 +109,7 @@ public static partial class KismetTools
 			b.Div(b.Sub(b.L("MaxR"), b.L("MinR")), margin),
 			b.Div(b.Mul(b.Sub(b.L("MaxU"), b.L("MinU")), b.L("Aspect")), b.L("HeightFraction"))))));
 		code.Add(b.Assign("Lens", b.Call("FMax", b.L("MinLens"), b.Call("FMin", b.L("Lens"), b.Div(b.Mul(b.L("Sensor"), b.L("Depth")), b.L("Width"))))));fitJump.CodeOffset=b.Len();
-		if (target && !adjust) code.Add(b.Assign("Lens", b.Call("FMin", b.L("MaxLens"), b.Call("FMax", b.L("Lens"), b.Mul(ew(1.12), b.Call("Conv_FloatToDouble", b.Fn(b.Param(), b.LC("/Script/mucha", "CPP_BtlCamera", "GetCurrentFocalLength"))))))));
+		if (target && !adjust) code.Add(b.Assign("Lens", b.Call("FMin", b.L("MaxLens"), b.Call("FMax", b.L("Lens"), b.Mul(ew(1.12), b.Call("Conv_FloatToDouble", b.Fn(b.Camera(), b.LC("/Script/mucha", "CPP_BtlCamera", "GetCurrentFocalLength"))))))));
 		code.Add(b.Assign("F",b.Mul(b.Add(b.L("MinF"),b.L("MaxF")),ew(0.5))));
 		code.Add(b.Assign("Depth",b.Call("FMax",ew(100),b.Sub(b.L("F"),b.Dot(b.L("CameraLocation"),b.L("Forward"))))));
 		code.Add(b.Assign("Width", b.Div(b.Mul(b.L("Sensor"), b.L("Depth")), b.L("Lens"))));
@@ -129,7 +129,7 @@ public static partial class KismetTools
 		foreach (var evt in pan ? new[] { lookAt } : zoom ? new[] { zoomEvent } : new[] { lookAt, zoomEvent })
 			code.Add(new EX_LocalVirtualFunction {
 				VirtualFunctionName = FName.FromString(asset, "SeqBattleEvent"),
-				Parameters = new KismetExpression[] { b.Params(), evt }
+				Parameters = new KismetExpression[] { b.Parameter(), evt }
 			});
 		var exit = b.Len(); foreach (var j in exits) j.CodeOffset = exit;
 		code.Add(new EX_Return { ReturnExpression = new EX_Nothing() });

@@ -82,18 +82,18 @@ public static partial class KismetTools
         }
         Guard(ev(valid, EventLocal()));
         Guard(ev(valid, CameraActor()));
-        Guard(ev(valid, Cl()));
+        Guard(ev(valid, Cine()));
         code.Add(my("Viewport", ev(viewport, EventLocal())));
         Positive(Fl(Fr("Viewport"), vector2Type, "X"));
         Positive(Fl(Fr("Viewport"), vector2Type, "Y"));
         code.Add(my("Aspect", Div(Fl(Fr("Viewport"), vector2Type, "X"), Fl(Fr("Viewport"), vector2Type, "Y"))));
-        code.Add(my("Sensor", Call("Conv_FloatToDouble", Fl(Member(Cl(), cameraClass, "Filmback"), filmbackType, "SensorWidth"))));
+        code.Add(my("Sensor", Call("Conv_FloatToDouble", Fl(Member(Cine(), cameraClass, "Filmback"), filmbackType, "SensorWidth"))));
         Positive(Fr("Sensor"));
-        code.Add(my("MinLens", Call("FMax", ew(8), Call("Conv_FloatToDouble", Fl(Member(Cl(), cameraClass, "LensSettings"), lensType, "MinFocalLength")))));
-        code.Add(my("MaxLens", Call("FMin", Fr("MaxFocalLength"), Call("Conv_FloatToDouble", Fl(Member(Cl(), cameraClass, "LensSettings"), lensType, "MaxFocalLength")))));
+        code.Add(my("MinLens", Call("FMax", ew(8), Call("Conv_FloatToDouble", Fl(Member(Cine(), cameraClass, "LensSettings"), lensType, "MinFocalLength")))));
+        code.Add(my("MaxLens", Call("FMin", Fr("MaxFocalLength"), Call("Conv_FloatToDouble", Fl(Member(Cine(), cameraClass, "LensSettings"), lensType, "MaxFocalLength")))));
         Guard(Call("GreaterEqual_DoubleDouble", Fr("MaxLens"), Fr("MinLens")));
-        code.Add(my("CameraLocation", Invoke(Cl(), getLoc)));
-        code.Add(my("CameraRotation", Invoke(Cl(), getRot)));
+        code.Add(my("CameraLocation", Invoke(Cine(), getLoc)));
+        code.Add(my("CameraRotation", Invoke(Cine(), getRot)));
         foreach (string axis in new[] { "Forward", "Right", "Up" }) code.Add(my(axis, Call("Get" + axis + "Vector", Fr("CameraRotation"))));
         foreach (string n in new[] { "R", "U", "F" }) { code.Add(my("Min" + n, ew(1e12))); code.Add(my("Max" + n, ew(-1e12))); }
         code.Add(my("Index", new EX_IntZero()));
@@ -151,10 +151,10 @@ public static partial class KismetTools
         desired = Call("Add_VectorVector", desired, Call("Subtract_VectorVector", Invoke(CameraActor(), getActorLoc), Fr("CameraLocation")));
         var props = SchemaProps(m, "BTL_SEQUENCE_PARAMETER");
         if (StructName(asset, template.Struct) != "BTL_SEQUENCE_PARAMETER" || template.Value.Length != props.Count) throw new InvalidDataException(ParticipantCameraEvent + " requires the complete native battle-event schema");
-        var panEvent = event_("CameraSetViewLocation", "Camera_SetViewLocation");
+        var panEvent = Event("CameraSetViewLocation", "Camera_SetViewLocation");
         panEvent.Value[N("Camera_SetViewLocation_Location")] = desired;
         SetPath(asset, m, panEvent, "Camera_SetViewLocation_RelativeLocation", false);
-        var zoomEvent = event_("CameraSetZoomInOut", "Camera_SetZoomInOut");
+        var zoomEvent = Event("CameraSetZoomInOut", "Camera_SetZoomInOut");
         zoomEvent.Value[N("Camera_SetZoomInOut_Value")] = Call("Conv_DoubleToFloat", Fr("Lens"));
         SetPath(asset, m, zoomEvent, "Camera_SetZoomInOut_RelativeValue", false);
         foreach (var e in new[] { panEvent, zoomEvent })
@@ -208,11 +208,11 @@ public static partial class KismetTools
         int N(string name) => props.FindIndex(p => p.Name == name);
         KismetExpression EventLocal() => new EX_LocalVariable { Variable = Pointer(parameter.Item1, parameter.Item2) };
         KismetExpression CameraActor() => Member(EventLocal(), eventClass, "m_pCamera");
-        KismetExpression Cl() => Invoke(CameraActor(), getCine);
+        KismetExpression Cine() => Invoke(CameraActor(), getCine);
         KismetExpression Targets() => Member(EventLocal(), eventClass, "m_TargetUnitList");
         KismetExpression Participant() => targetsShot ? new EX_ArrayGetByRef { ArrayVariable = Targets(), ArrayIndex = Fr("Index") } : ev(getter, Fr("UnitId"), new EX_False());
         KismetExpression ParticipantMesh() => Member(Participant(), unitClass, "m_pSsPlayerComponent");
-        EX_StructConst event_(string type, string group)
+        EX_StructConst Event(string type, string group)
         {
             var e = new EX_StructConst { Struct = template.Struct, StructSize = template.StructSize, Value = template.Value.Select((x, i) => i == N("Camera_SetViewLocation_Location") ? (KismetExpression)new EX_VectorConst { Value = new FVector(0, 0, 0) } : i == N("Camera_SetZoomInOut_Value") ? new EX_FloatConst { Value = 0 } : ZeroStageConstant(asset, x)).ToArray() };
             SetPath(asset, m, e, "EventType", type);
@@ -233,12 +233,12 @@ public static partial class KismetTools
             j["NativeParticipantCamera_" + FramingNumbers[i]] = c.Value;
         }
         var calls = fn.ScriptBytecode.OfType<EX_LocalVirtualFunction>().Where(c => c.VirtualFunctionName.ToString() == "SeqBattleEvent").ToArray();
-        var ev = calls.Length == 2 && calls[0].Parameters!.Length == 2 ? calls[0].Parameters[1] as EX_StructConst : null;
-        if (ev == null) throw new InvalidDataException("Malformed NativeParticipantCamera pan/zoom binding");
+        var template = calls.Length == 2 && calls[0].Parameters!.Length == 2 ? calls[0].Parameters[1] as EX_StructConst : null;
+        if (template == null) throw new InvalidDataException("Malformed NativeParticipantCamera pan/zoom binding");
         int baseCount = asset.Imports.Count;
-        var deps = ParticipantFramingCode(asset, m, fn, ev, j, false, out _);
+        var expected = ParticipantFramingCode(asset, m, fn, template, j, false, out _);
         var before = AuraBytes(asset, fn.ScriptBytecode);
-        var after = AuraBytes(asset, deps);
+        var after = AuraBytes(asset, expected);
         if (asset.Imports.Count != baseCount || fn.ScriptBytecodeSize != after.Item2 || before.Item2 != after.Item2 || !before.Item1.SequenceEqual(after.Item1))
             throw new InvalidDataException("Malformed NativeParticipantCamera framing guards, target union, projection, native camera binding or VM offsets");
         return j;

@@ -23,7 +23,7 @@ public static partial class KismetTools
         t.unitId = set.Value<int>("NativeResonanceVisibility_UnitId");
         bool restore = set.Value<bool>("NativeResonanceVisibility_Restore");
         bool auraMode = set.ContainsKey("NativeResonanceVisibility_HideAura");
-        // Missing and null choice both keep the historical default.
+        // A missing choice keeps the historical default.
         bool hideAura = set.Value<bool?>("NativeResonanceVisibility_HideAura") ?? true;
         t.refs = new List<FPackageIndex>();
         t.actorClass = t.Cls("/Script/Engine", "Actor");

@@ -84,9 +84,9 @@ public static partial class KismetTools
             else throw new InvalidDataException("Malformed NativeActorRootSnapshot "+name);
         }
         var imports=asset.Imports.Count;
-        var next2=RootSnapshotCode(asset,fn,set,false,out var _);
+        var expected=RootSnapshotCode(asset,fn,set,false,out var _);
         var old=AuraBytes(asset,fn.ScriptBytecode);
-        var neu=AuraBytes(asset,next2);
+        var neu=AuraBytes(asset,expected);
         if(imports!=asset.Imports.Count || fn.ScriptBytecodeSize!=neu.Item2 ||
            old.Item2!=neu.Item2 || !old.Item1.SequenceEqual(neu.Item1))
             throw new InvalidDataException(

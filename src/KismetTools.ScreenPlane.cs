@@ -123,10 +123,10 @@ public static partial class KismetTools
 		b.entryStruct = b.FindOrAddImport("/Script/CoreUObject","SsNiagaraData","ScriptStruct",b.PackageImport("/Script/mucha"));
 		var system = b.FindOrAddImport("/Script/Niagara",AuraAssetName,"NiagaraSystem",b.PackageImport(AuraAssetPackage));
 		var h = new KismetExpression[] {
-			new EX_JumpIfNot { BooleanExpression = fb(valid,b.Unit()) },
-			new EX_JumpIfNot { BooleanExpression = fb(index,b.NiagaraDatas(),new EX_IntZero()) },
-			new EX_JumpIfNot { BooleanExpression = fb(valid,b.NiagaraComponent()) },
-			new EX_JumpIfNot { BooleanExpression = fb(equal,b.Context(b.NiagaraComponent(),new EX_FinalFunction { StackNode=getAsset, Parameters=Array.Empty<KismetExpression>() },b.Pointer(getAsset,new[]{"ReturnValue"})),new EX_ObjectConst { Value=system }) },
+			new EX_JumpIfNot { BooleanExpression = Call(valid,b.Unit()) },
+			new EX_JumpIfNot { BooleanExpression = Call(index,b.NiagaraDatas(),new EX_IntZero()) },
+			new EX_JumpIfNot { BooleanExpression = Call(valid,b.NiagaraComponent()) },
+			new EX_JumpIfNot { BooleanExpression = Call(equal,b.Context(b.NiagaraComponent(),new EX_FinalFunction { StackNode=getAsset, Parameters=Array.Empty<KismetExpression>() },b.Pointer(getAsset,new[]{"ReturnValue"})),new EX_ObjectConst { Value=system }) },
 			b.Context(b.NiagaraComponent(),new EX_FinalFunction { StackNode=setVisibility, Parameters=new KismetExpression[]{ visible ? new EX_True() : (KismetExpression)new EX_False(), new EX_True() }},null),
 			new EX_Return { ReturnExpression=new EX_Nothing() },
 			new EX_EndOfScript()

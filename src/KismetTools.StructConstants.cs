@@ -201,26 +201,17 @@ public static partial class KismetTools
     static readonly string[] ScreenNumbers  = { "SourceWidth", "SourceHeight", "RuntimeScale", "OverscanX",
                                                "OverscanY", "FrontDepth", "RearMargin" };
 
-    internal static EX_CallMath er(FPackageIndex f, params KismetExpression[] args)
-        => new() { StackNode = f, Parameters = args };
     internal static EX_CallMath es(FPackageIndex f, params KismetExpression[] args)
         => new() { StackNode = f, Parameters = args };
 
     internal static EX_CallMath ev(FPackageIndex f, params KismetExpression[] args)
         => new() { StackNode = f, Parameters = args };
     internal static KismetExpression ew(double n) => new EX_DoubleConst { Value = n };
-    internal static EX_CallMath ey(FPackageIndex f, params KismetExpression[] args)
-        => new() { StackNode = f, Parameters = args };
     internal static EX_CallMath ez(FPackageIndex f, params KismetExpression[] args)
         => new() { StackNode = f, Parameters = args };
     internal static KismetExpression fa(double n) => new EX_DoubleConst { Value = n };
-    internal static EX_CallMath fb(FPackageIndex function, params KismetExpression[] args)
-        => new() { StackNode = function, Parameters = args };
 
     internal static EX_CallMath fc(FPackageIndex f, params KismetExpression[] args)
-        => new() { StackNode = f, Parameters = args };
-
-    internal static EX_CallMath fd(FPackageIndex f, params KismetExpression[] args)
         => new() { StackNode = f, Parameters = args };
 
     static EX_CallMath Call(FPackageIndex f, params KismetExpression[] args)
