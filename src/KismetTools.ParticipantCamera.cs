@@ -21,14 +21,14 @@ public static partial class KismetTools
         var finals = exprs.OfType<EX_FinalFunction>().Where(c => IsCall(asset, c, "/Script/Engine", "KismetMathLibrary", "Multiply_VectorFloat")).ToArray();
         if (finals.Length == 0) return null;
         var locals = fn.ScriptBytecode.OfType<EX_LocalVirtualFunction>().Where(c => c.VirtualFunctionName.ToString() == "SeqBattleEvent").ToArray();
-        var setters = exprs.OfType<EX_FinalFunction>().Where(c => IsAuraGetter(asset, c)).ToArray();
-        if (setters.Length == 0 || locals.Length == 0) return null;
+        var getters = exprs.OfType<EX_FinalFunction>().Where(c => IsAuraGetter(asset, c)).ToArray();
+        if (getters.Length == 0 || locals.Length == 0) return null;
         if (finals.Length != 1 || finals[0].Parameters.Length != 2 || !(finals[0].Parameters[1] is EX_DoubleConst midpoint) || midpoint.Value != 0.5
             || locals.Length != 1 || locals[0].Parameters.Length != 2 || !(locals[0].Parameters[1] is EX_StructConst set)
-            || setters.Any(g => g.Parameters.Length != 2 || !(g.Parameters[0] is EX_IntConst) || !(g.Parameters[1] is EX_False)))
+            || getters.Any(g => g.Parameters.Length != 2 || !(g.Parameters[0] is EX_IntConst) || !(g.Parameters[1] is EX_False)))
             throw new InvalidDataException("Malformed NativeParticipantCamera midpoint or native binding");
-        int unitId = ((EX_IntConst)setters[0].Parameters[0]).Value;
-        if (setters.Any(g => ((EX_IntConst)g.Parameters[0]).Value != unitId)) throw new InvalidDataException("Malformed NativeParticipantCamera selected vision");
+        int unitId = ((EX_IntConst)getters[0].Parameters[0]).Value;
+        if (getters.Any(g => ((EX_IntConst)g.Parameters[0]).Value != unitId)) throw new InvalidDataException("Malformed NativeParticipantCamera selected vision");
         int frameIndex = SchemaProps(m, "BTL_SEQUENCE_PARAMETER").FindIndex(p => p.Name == "Camera_SetLookAtTarget_Frame");
         if (frameIndex < 0 || !(set.Value[frameIndex] is EX_IntConst frame)) throw new InvalidDataException("Malformed NativeParticipantCamera duration");
         JObject o = new JObject{["EventType"] = ParticipantCameraEvent, ["NativeParticipantCamera_UnitId"] = unitId, ["NativeParticipantCamera_Frame"] = frame.Value};
