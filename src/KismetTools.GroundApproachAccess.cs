@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.IO;
 using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
 using Newtonsoft.Json;
 using UAssetAPI;
 using UAssetAPI.Kismet;
